@@ -1,0 +1,26 @@
+using System;
+
+namespace selrovel
+{
+    /// <summary>
+    /// Class details for the Summary Report. 
+    /// </summary>
+    public class SummaryEntry
+    {
+        /// <summary>
+        /// Holds the values of one entry in the Summary Report, keyed by fileIndex, with its time
+        /// span and status values.
+        /// </summary>
+        public SummaryEntry()
+        {
+        }
+        public Int32 fileIndex { get; set; }
+        public DateTime startTime { get; set; }
+        public DateTime endTime { get; set; }
+        public TimeSpan period { get; set; }
+        public Int32 calDue { get; set; }
+        public Int32 EST { get; set; }
+        public Int32 Battery { get; set; }
+        public bool GpsAvailable { get; set; }
+    }
+}
