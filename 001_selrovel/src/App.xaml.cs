@@ -1,5 +1,5 @@
 using System.Windows;
-using LocatorUtils;
+using CalbeRel.LocatorUtils;
 
 namespace selrovel {
     /// <summary>

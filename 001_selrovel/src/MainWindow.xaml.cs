@@ -1704,7 +1704,7 @@ namespace selrovel
 			setFlashingAnimation( imgEnterDownloadMode, false );
 			setFlashingAnimation( imgDateSearch, false );
 
-			if ( thelist.source == FileList.Source.FileListCommand )
+			if ( thelist.source == FileList.Source.LocatorFileList )
 			{
 				// A locator reports two file number ranges, old and new, for example "1-120 &
 				// 121-300".
@@ -1714,7 +1714,7 @@ namespace selrovel
 
 			Int32 newFileStart = 0;
 			Int32 newFileEnd = 0;
-			if ( thelist.source == FileList.Source.FileDateSearch )
+			if ( thelist.source == FileList.Source.DateSearchFileList )
 			{
 				// If both ranges are valid, the new range wins because it is checked second. If
 				// neither is, both boxes show 0, which btnDownload_Click rejects.
@@ -1766,15 +1766,15 @@ namespace selrovel
 
 			switch ( stat.mode )
 			{
-				case LocatorCommsMode.ConnectedToLocator:
+				case LocatorCommsMode.Connected:
 					lblStatus.Content = StringTables.UiStrings.LocatorConnected;
 					break;
 
-				case LocatorCommsMode.ConnectingToLocator:
+				case LocatorCommsMode.Connecting:
 					lblStatus.Content = StringTables.UiStrings.Connecting;
 					break;
 
-				case LocatorCommsMode.DownloadMode:
+				case LocatorCommsMode.InDownloadMode:
 					lblStatus.Content = StringTables.UiStrings.DownloadMode;
 					break;
 
@@ -1782,7 +1782,7 @@ namespace selrovel
 					lblStatus.Content = StringTables.UiStrings.NotConn;
 					break;
 
-				case LocatorCommsMode.Downloading:
+				case LocatorCommsMode.RetrievingFiles:
 					lblStatus.Content = StringTables.UiStrings.RetrievingLogs;
 					break;
 
@@ -1796,15 +1796,15 @@ namespace selrovel
 			}
 
 			// Manage buttons when entering and exiting download mode
-			if ( stat.mode == LocatorCommsMode.DownloadMode )
+			if ( stat.mode == LocatorCommsMode.InDownloadMode )
 			{
 				// The download controls are only enabled in download mode. Modes not listed here
 				// leave the enabled state as it was.
 				gridIseriesDownload.IsEnabled = true;
 			}
 
-			if ( stat.mode == LocatorCommsMode.ConnectingToLocator
-				|| stat.mode == LocatorCommsMode.ConnectedToLocator
+			if ( stat.mode == LocatorCommsMode.Connecting
+				|| stat.mode == LocatorCommsMode.Connected
 				|| stat.mode == LocatorCommsMode.NotConnected )
 			{
 				gridIseriesDownload.IsEnabled = false;
@@ -2120,7 +2120,7 @@ namespace selrovel
 			}
 			if ( sender == exportGoogleHtmlFlags )
 			{
-				pointType = IseriesFile.GooglePointType.Marker;
+				pointType = IseriesFile.GooglePointType.Flag;
 			}
 			if ( sender == exportGoogleHtmlLine )
 			{
@@ -2153,18 +2153,18 @@ namespace selrovel
 
 				ExportResult resp = theFile.writeGoogleHtmlFile(fileName, pointType);
 
-				if ( resp == ExportResult.Success )
+				if ( resp == ExportResult.Ok )
 				{
 					// The exported HTML is opened in the default browser. GPX is not opened.
 					System.Diagnostics.Process.Start( fileName );
 				}
 
-				if ( resp == ExportResult.NoGps )
+				if ( resp == ExportResult.NoGpsData )
 				{
 					MessageBox.Show( StringTables.UiStrings.NoGpsData, StringTables.UiStrings.Error, MessageBoxButton.OK, MessageBoxImage.Error );
 				}
 
-				if ( resp == ExportResult.Error )
+				if ( resp == ExportResult.Exception )
 				{
 					MessageBox.Show( StringTables.UiStrings.ErrorWriting, StringTables.UiStrings.Error, MessageBoxButton.OK, MessageBoxImage.Error );
 				}
@@ -2206,17 +2206,17 @@ namespace selrovel
 
 				ExportResult resp = theFile.writeGpxFile(fileName);
 
-				if ( resp == ExportResult.Success )
+				if ( resp == ExportResult.Ok )
 				{
 					return;
 				}
 
-				if ( resp == ExportResult.NoGps )
+				if ( resp == ExportResult.NoGpsData )
 				{
 					MessageBox.Show( StringTables.UiStrings.NoGpsData, StringTables.UiStrings.Error, MessageBoxButton.OK, MessageBoxImage.Error );
 				}
 
-				if ( resp == ExportResult.Error )
+				if ( resp == ExportResult.Exception )
 				{
 					MessageBox.Show( StringTables.UiStrings.ErrorWriting, StringTables.UiStrings.Error, MessageBoxButton.OK, MessageBoxImage.Error );
 				}
@@ -2259,18 +2259,18 @@ namespace selrovel
 
 				ExportResult resp = theFile.writeKmlFile(fileName);
 
-				if ( resp == ExportResult.Success )
+				if ( resp == ExportResult.Ok )
 				{
 					System.Diagnostics.Process.Start( fileName );
 					return;
 				}
 
-				if ( resp == ExportResult.NoGps )
+				if ( resp == ExportResult.NoGpsData )
 				{
 					MessageBox.Show( StringTables.UiStrings.NoGpsData, StringTables.UiStrings.Error, MessageBoxButton.OK, MessageBoxImage.Error );
 				}
 
-				if ( resp == ExportResult.Error )
+				if ( resp == ExportResult.Exception )
 				{
 					MessageBox.Show( StringTables.UiStrings.ErrorWriting, StringTables.UiStrings.Error, MessageBoxButton.OK, MessageBoxImage.Error );
 				}
@@ -2341,7 +2341,7 @@ namespace selrovel
 				CustomCsvFormat theFormat = new CustomCsvFormat();
 				CustomCsv.Result openStatus = CustomCsv.readCustomCsvFormat(formatName, ref theFormat);
 
-				if ( openStatus != CustomCsv.Result.OK )
+				if ( openStatus != CustomCsv.Result.Ok )
 				{
 					if ( openStatus == CustomCsv.Result.IncorrectHeader )
 					{
@@ -2371,18 +2371,18 @@ namespace selrovel
 
 				ExportResult resp = theFile.writeCustomCsvFile(fileName, theFormat);
 
-				if ( resp == ExportResult.Success )
+				if ( resp == ExportResult.Ok )
 				{
 					System.Diagnostics.Process.Start( fileName );
 					return;
 				}
 
-				if ( resp == ExportResult.NoGps )
+				if ( resp == ExportResult.NoGpsData )
 				{
 					MessageBox.Show( StringTables.UiStrings.NoGpsData, StringTables.UiStrings.Error, MessageBoxButton.OK, MessageBoxImage.Error );
 				}
 
-				if ( resp == ExportResult.Error )
+				if ( resp == ExportResult.Exception )
 				{
 					MessageBox.Show( StringTables.UiStrings.ErrorWriting, StringTables.UiStrings.Error, MessageBoxButton.OK, MessageBoxImage.Error );
 				}
@@ -2604,7 +2604,7 @@ namespace selrovel
 		/// <param name="resp"></param>
 		private void senderInformationEventHandler( SenderInformation resp )
 		{
-			if ( resp.ResponseCode != ResponseCode.OK )
+			if ( resp.ResponseCode != ResponseCode.Ok )
 			{
 				MessageBox.Show( resp.ResponseCode.ToString(), StringTables.UiStrings.LsmError, MessageBoxButton.OK, MessageBoxImage.Error );
 				ErrorLogger.log("senderInformationEventHandler", ErrorLogger.LogType.Information, resp.ResponseCode.ToString());
@@ -2632,7 +2632,7 @@ namespace selrovel
 		/// <param name="resp"></param>
 		private void locatorInformationEventHandler( LocatorInformation resp )
 		{
-			if ( resp.ResponseCode != ResponseCode.OK )
+			if ( resp.ResponseCode != ResponseCode.Ok )
 			{
 				MessageBox.Show( resp.ResponseCode.ToString(), StringTables.UiStrings.LsmError, MessageBoxButton.OK, MessageBoxImage.Error );
 				ErrorLogger.log("locatorInformationEventHandler", ErrorLogger.LogType.Information, resp.ResponseCode.ToString());
@@ -2648,7 +2648,7 @@ namespace selrovel
 		/// <param name="resp"></param>
 		private void uploadLogFileEventHandler( UploadReply resp )
 		{
-			if ( resp.ResponseCode != ResponseCode.OK )
+			if ( resp.ResponseCode != ResponseCode.Ok )
 			{
 				ErrorLogger.log("uploadLogFileEventHandler", ErrorLogger.LogType.Information, resp.ResponseCode.ToString());
 				return;
@@ -2667,7 +2667,7 @@ namespace selrovel
 		/// <param name="resp"></param>
 		private void processStatusEventHandler( ProcessStatusReply resp )
 		{
-			if ( resp.ResponseCode != ResponseCode.OK )
+			if ( resp.ResponseCode != ResponseCode.Ok )
 			{
 				MessageBox.Show( resp.ResponseCode.ToString(), StringTables.UiStrings.LsmError, MessageBoxButton.OK, MessageBoxImage.Error );
 				ErrorLogger.log("processStatusEventHandler", ErrorLogger.LogType.Information, resp.ResponseCode.ToString());
@@ -2687,8 +2687,8 @@ namespace selrovel
 			// box is ticked.
 			if ( Properties.Settings.Default.LsmEnableUse == true )
 			{
-				// Default web link
-				cableTracksLink.setUrl("http://www.uploadservice.example/catUpload");
+				// Web link from the LsmUrl setting
+				cableTracksLink.setUrl(Properties.Settings.Default.LsmUrl);
 
 				// Callbacks
 				cableTracksLink.addSenderInformationEventHandler( new CableTracksComms.SenderInformationDelegate( senderInformationEventHandler ) );
@@ -2844,9 +2844,9 @@ namespace selrovel
 					DateTime.TryParse( row.UTCLastUpload, out lastUpload );
 					TimeSpan daysSinceUpload = DateTime.Now - lastUpload;
 
-					// Rows are red past 7 days for weekly, 30 for monthly and 90 for ad hoc
+					// Rows are red past 7 days for weekly, 30 for monthly and 90 for quarterly
 					// frequencies. Any other code gives no colouring.
-					if ( lsmFrequencyCode == FrequencyCode.Weekly || lsmFrequencyCode == FrequencyCode.WeeklyDaily )
+					if ( lsmFrequencyCode == FrequencyCode.Weekly || lsmFrequencyCode == FrequencyCode.WeeklyWithReminder )
 					{
 						if ( daysSinceUpload.Days > 7 )
 						{
@@ -2854,7 +2854,7 @@ namespace selrovel
 						}
 					}
 
-					if ( lsmFrequencyCode == FrequencyCode.Monthly || lsmFrequencyCode == FrequencyCode.MonthlyDaily )
+					if ( lsmFrequencyCode == FrequencyCode.Monthly || lsmFrequencyCode == FrequencyCode.MonthlyWithReminder )
 					{
 						if ( daysSinceUpload.Days > 30 )
 						{
@@ -2862,7 +2862,7 @@ namespace selrovel
 						}
 					}
 
-					if ( lsmFrequencyCode == FrequencyCode.Adhoc || lsmFrequencyCode == FrequencyCode.AdhocDaily )
+					if ( lsmFrequencyCode == FrequencyCode.Quarterly || lsmFrequencyCode == FrequencyCode.QuarterlyWithReminder )
 					{
 						if ( daysSinceUpload.Days > 90 )
 						{
@@ -3330,7 +3330,7 @@ namespace selrovel
 			// Create report
 			IncidentReport.ResultCode reportResult = incidentReport.createReport( outputFile );
 
-			if ( reportResult == IncidentReport.ResultCode.OK )
+			if ( reportResult == IncidentReport.ResultCode.Ok )
 			{
 				// Shell execute
 				try
@@ -3441,7 +3441,7 @@ namespace selrovel
 			// Create report
 			LatReport.ResultCode reportResult = latReport.createReport( outputFile );
 
-			if ( reportResult == LatReport.ResultCode.OK )
+			if ( reportResult == LatReport.ResultCode.Ok )
 			{
 				// Shell execute
 				try
@@ -3485,7 +3485,7 @@ namespace selrovel
 			// Create report
 			SummaryReport.ResultCode reportResult = sumReport.createReport( outputFile );
 
-			if ( reportResult == SummaryReport.ResultCode.OK )
+			if ( reportResult == SummaryReport.ResultCode.Ok )
 			{
 				// Shell execute
 				try

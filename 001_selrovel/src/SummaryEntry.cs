@@ -8,6 +8,11 @@ namespace selrovel
     public class SummaryEntry
     {
         /// <summary>
+        /// EST result of a period; the report keeps the greatest value seen.
+        /// </summary>
+        public enum ReportEst { No = 0, Fail = 1, Pass = 2 };
+
+        /// <summary>
         /// Holds the values of one entry in the Summary Report, keyed by fileIndex, with its time
         /// span and status values.
         /// </summary>

@@ -1,4 +1,4 @@
-using LocatorUtils.SignalLocators;
+using CalbeRel.LocatorUtils;
 using System;
 
 namespace CalbeRel.Locators
