@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 
+// The program's database path, queue path and the wcl stand-in's device list are process-wide, so
+// the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace selrovel.Tests
 {
     /// <summary>
