@@ -75,6 +75,33 @@ namespace selrovel.Tests
         }
 
         [Fact]
+        public void ReadCsvFileRefusesAForeignHeaderAndTakesAZeroPositionAsNone()
+        {
+            string folder = TestFolder.Create();
+            string csv = LogFiles.Write(folder, 1, start, new[] { "Power" });
+            string[] lines = File.ReadAllLines(csv);
+            lines[11] = lines[11].Replace("+5130.0000,-00015.0000", "+0000.0000,+00000.0000").Replace(",Yes,", ",YES,");
+            File.WriteAllLines(csv, lines);
+
+            IseriesFile file = new IseriesFile();
+            Assert.True(file.readCsvFile(csv));
+            Assert.Null(file.lines[0].latitude);
+            Assert.Null(file.lines[0].longitude);
+            Assert.True(file.lines[0].hazard);
+            Assert.Equal("131226", file.fileDateString);
+
+            // Reading stops at the first header label that is not the expected one.
+            lines[6] = "Serial," + LogFiles.Serial;
+            File.WriteAllLines(csv, lines);
+            IseriesFile foreign = new IseriesFile();
+            foreign.readCsvFile(csv);
+            Assert.Equal("Tester", foreign.transferredBy);
+            Assert.Null(foreign.serialNumber);
+            Assert.Empty(foreign.lines);
+            Assert.False(new IseriesFile().readCsvFile(Path.Combine(folder, "missing.CSV")));
+        }
+
+        [Fact]
         public void CustomCsvWritesTheFormatsHeaderRowsAndColumnsInItsOrder()
         {
             string folder = LogFiles.NewDatabase();

@@ -237,6 +237,12 @@ namespace selrovel.Tests
                 Assert.Equal(0, list.oldFileStart);
                 Assert.Equal(0, list.oldFileEnd);
                 Assert.Equal(LocatorCommsMode.InDownloadMode, harness.currentLocator.status.mode);
+
+                // A date that no file holds leaves every bound at 0.
+                Assert.Equal(LocatorResult.Success, harness.currentLocator.getFileRangeForDate(new DateTime(2026, 12, 20)));
+                harness.RunUntil(() => harness.fileLists.Count == 3);
+                list = harness.fileLists[2];
+                Assert.Equal(new[] { 0, 0, 0, 0 }, new[] { list.newFileStart, list.newFileEnd, list.oldFileStart, list.oldFileEnd });
             }
         }
 
