@@ -201,7 +201,7 @@ namespace wcl
 
         /// <summary>
         /// Opens the TCP link to the host:port address and starts reading it. Each chunk read is
-        /// raised through OnData; OnDisconnect follows when the link closes from either end.
+        /// raised through OnData; OnDisconnect follows when the device closes the link.
         /// </summary>
         public int Connect()
         {
@@ -240,7 +240,9 @@ namespace wcl
                 }
                 catch (Exception) { }
                 client.Close();
-                raise(delegate { if (OnDisconnect != null) OnDisconnect(this, EventArgs.Empty); });
+                // A link closed by Disconnect() has already been let go and raises nothing.
+                if (Interlocked.CompareExchange(ref link, null, client) == client)
+                    raise(delegate { if (OnDisconnect != null) OnDisconnect(this, EventArgs.Empty); });
             }) { IsBackground = true }.Start();
             return wclErrors.WCL_E_SUCCESS;
         }
