@@ -648,7 +648,8 @@ namespace CalbeRel.Locators
             return (res);
         }
         /// <summary>
-        /// Clears deviceType, so the next identity string sets the model again.
+        /// Clears deviceType and the file-number width of its model, so the next identity string
+        /// sets both again.
         /// </summary>
         public override LocatorResult disconnect()
         {
@@ -666,6 +667,7 @@ namespace CalbeRel.Locators
             fileLinesCount = 0;
 
             deviceType = "";
+            fourCharFileNumbers = false;
 
             return (res);
 
@@ -867,8 +869,8 @@ namespace CalbeRel.Locators
                 deviceType = locModelId;
             }
 
-            // A model beginning with "7" switches file numbering to four digits. This code only
-            // ever sets the flag to true. If deviceType is empty at this point, Substring throws.
+            // A model beginning with "7" switches file numbering to four digits until disconnect()
+            // clears it. If deviceType is empty at this point, Substring throws.
             if (deviceType.Substring(0, 1) == "7")
             {
                 fourCharFileNumbers = true;

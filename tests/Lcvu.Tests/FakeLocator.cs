@@ -21,6 +21,8 @@ namespace selrovel.Tests
         public const string Contact = "BOB   ";
         public const string Telephone = "0123456789012";
 
+        /// <summary>The model the identity string gives.</summary>
+        public string Model = "650";
         public int NewFileEnd = 3;
         public int OldFileStart = 10;
         public int OldFileEnd = 12;
@@ -53,7 +55,7 @@ namespace selrovel.Tests
         /// The continuous string in the layout with "DP" first: depth, unit, battery, mode and
         /// the other fields at the offsets IseriesLocator reads them from.
         /// </summary>
-        public static string IdentityString()
+        public string IdentityString()
         {
             char[] s = new string(' ', 62).ToCharArray();
             Action<int, string> put = (offset, text) => text.CopyTo(0, s, offset, text.Length);
@@ -62,7 +64,7 @@ namespace selrovel.Tests
             put(8, "M");
             put(11, "7");
             put(14, "05");
-            put(18, "650");
+            put(18, Model);
             put(23, Serial);
             put(31, "12");
             put(35, "3");

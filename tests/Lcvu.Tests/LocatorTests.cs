@@ -177,6 +177,32 @@ namespace selrovel.Tests
         }
 
         [Fact]
+        public void AFourDigitLocatorDisconnectedLeavesTheNextLocatorsFileListReadable()
+        {
+            using (var harness = new LocatorHarness())
+            {
+                harness.device.Model = "750";
+                harness.Connect();
+                Assert.Equal("750", harness.identities[0].modelType);
+
+                // As MainWindow.disconnectLocator; the same IseriesLocator stays for the session.
+                harness.currentLocator.disconnect();
+                harness.RunUntil(() => harness.device.Received.EndsWith("Exit"));
+                harness.bluetoothManager.DisconnectFromLocator();
+
+                harness.device.Model = "650";
+                harness.identities.Clear();
+                harness.discoveries = 0;
+                harness.EnterDownloadMode();
+
+                Assert.Equal("650", harness.identities[0].modelType);
+                FileList list = Assert.Single(harness.fileLists);
+                Assert.Equal(new[] { 1, 3, 10, 12 }, new[] { list.newFileStart, list.newFileEnd, list.oldFileStart, list.oldFileEnd });
+                Assert.EndsWith("ExitlogFileCommon", harness.device.Received);
+            }
+        }
+
+        [Fact]
         public void GetRangeOfFilesWritesOneCsvPerFileAndTheIdentityCompletesTheDownload()
         {
             using (var harness = new LocatorHarness())
