@@ -21,7 +21,8 @@ namespace CalbeRel.CableTracks
 
         /// <summary>
         /// Worker threads read these fields when they run, not when they are started, so changing
-        /// one right after a call can change that request.
+        /// one right after a call can change that request. uploadLogFileStream is the exception:
+        /// its thread runs on a copy of the link, made when it is called.
         /// </summary>
         private string paramUrl;
         private string paramStartCode;
@@ -146,7 +147,9 @@ namespace CalbeRel.CableTracks
         /// </summary>
         public void uploadLogFileStream()
         {
-            var uploadLogFile = new Thread(uploadLogFileStreamThread);
+            // The copy keeps the values set for this file, and the registered handlers, while
+            // the caller sets up the next one.
+            var uploadLogFile = new Thread(((CableTracksComms)MemberwiseClone()).uploadLogFileStreamThread);
             uploadLogFile.Name = "uploadLogFileThread";
             uploadLogFile.IsBackground = true;
             uploadLogFile.Start();

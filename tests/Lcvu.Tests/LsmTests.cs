@@ -2,6 +2,7 @@ using CalbeRel.CableTracks;
 using CalbeRel.Locators;
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -135,6 +136,39 @@ namespace selrovel.Tests
             Assert.Equal("sn123456_f002_141226.csv: 1 readings taken in", processStatus(fromStream.Process.ID.ToString()).Process.Message);
 
             Assert.Equal(ResponseCode.InvalidProcessID, processStatus("999").ResponseCode);
+        }
+
+        [Fact]
+        public void FilesUploadedBackToBackAreEachSentOnceWithTheirOwnValues()
+        {
+            // As MainWindow.sendFilesToLsm: the values and the stream set, the upload started, and
+            // on to the next file without waiting.
+            string folder = TestFolder.Create();
+            string[] serials = { "111111", "222222", "333333" };
+            var expected = new List<string>();
+            for (int i = 0; i < serials.Length; i++)
+            {
+                string csv = LogFiles.Write(folder, i + 1, new DateTime(2026, 12, 13, 10, 0, 0), Enumerable.Repeat("Power", i + 1).ToArray(), serial: serials[i]);
+                expected.Add(Path.GetFileName(csv) + ": " + (i + 1) + " readings taken in");
+                setSender();
+                cableTracksLink.setUserName("Jo Smith");
+                cableTracksLink.setUserDepartment("Gas Team");
+                cableTracksLink.setSerialNumber(serials[i]);
+                cableTracksLink.setFileName(csv);
+                cableTracksLink.setFileStream(new FileStream(csv, FileMode.Open, FileAccess.Read));
+                cableTracksLink.uploadLogFileStream();
+            }
+
+            var uploads = new List<UploadReply>();
+            object answer;
+            while (uploads.Count < serials.Length && replies.TryTake(out answer, 15000))
+                uploads.Add(Assert.IsType<UploadReply>(answer));
+            Assert.Equal(serials.Length, uploads.Count(u => u.ResponseCode == ResponseCode.Ok));
+            Assert.Equal(expected, uploads.Select(u => processStatus(u.Process.ID.ToString()).Process.Message).OrderBy(m => m, StringComparer.Ordinal));
+
+            setSender();
+            cableTracksLink.setSerialNumber("All");
+            Assert.Equal(serials, reply<LocatorInformation>(cableTracksLink.getLocatorInformation).Devices.Select(d => d.Serial).OrderBy(s => s));
         }
 
         [Fact]
