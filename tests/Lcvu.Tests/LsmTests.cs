@@ -60,13 +60,18 @@ namespace selrovel.Tests
             cableTracksLink.setSenderDepartment(senderDepartment);
         }
 
-        private UploadReply uploadFile(string fileName, string serial)
+        private void setUpload(string fileName, string serial)
         {
             setSender();
             cableTracksLink.setUserName("Jo Smith");
             cableTracksLink.setUserDepartment("Gas Team");
             cableTracksLink.setSerialNumber(serial);
             cableTracksLink.setFileName(fileName);
+        }
+
+        private UploadReply uploadFile(string fileName, string serial)
+        {
+            setUpload(fileName, serial);
             return reply<UploadReply>(cableTracksLink.uploadLogFile);
         }
 
@@ -124,11 +129,7 @@ namespace selrovel.Tests
             // The View tab sends the selected activity as the CSV text of the file rebuilt from the database.
             IseriesFile file = new IseriesFile();
             file.readCsvFile(LogFiles.Write(folder, 2, new DateTime(2026, 12, 14, 10, 0, 0), new[] { "Auto" }));
-            setSender();
-            cableTracksLink.setUserName("Jo Smith");
-            cableTracksLink.setUserDepartment("Gas Team");
-            cableTracksLink.setSerialNumber(file.serialNumber);
-            cableTracksLink.setFileName("sn123456_f002_141226.csv");
+            setUpload("sn123456_f002_141226.csv", file.serialNumber);
             cableTracksLink.setFileStream(new MemoryStream(Encoding.ASCII.GetBytes(file.getCsvFileString())));
             UploadReply fromStream = reply<UploadReply>(cableTracksLink.uploadLogFileStream);
             Assert.Equal(ResponseCode.Ok, fromStream.ResponseCode);
@@ -150,11 +151,7 @@ namespace selrovel.Tests
             {
                 string csv = LogFiles.Write(folder, i + 1, new DateTime(2026, 12, 13, 10, 0, 0), Enumerable.Repeat("Power", i + 1).ToArray(), serial: serials[i]);
                 expected.Add(Path.GetFileName(csv) + ": " + (i + 1) + " readings taken in");
-                setSender();
-                cableTracksLink.setUserName("Jo Smith");
-                cableTracksLink.setUserDepartment("Gas Team");
-                cableTracksLink.setSerialNumber(serials[i]);
-                cableTracksLink.setFileName(csv);
+                setUpload(csv, serials[i]);
                 cableTracksLink.setFileStream(new FileStream(csv, FileMode.Open, FileAccess.Read));
                 cableTracksLink.uploadLogFileStream();
             }
