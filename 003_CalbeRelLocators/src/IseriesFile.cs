@@ -93,7 +93,7 @@ namespace CalbeRel.Locators
                 sw.Write(l.unit + sep);
                 sw.Write(l.lineOrSonde + sep);
                 if (l.depth != null)
-                    sw.Write(l.depth + sep);
+                    sw.Write(l.depth.Value.ToString(CultureInfo.InvariantCulture) + sep);
                 else
                     sw.Write("---" + sep);
                 if (l.latitude != null)
@@ -169,7 +169,7 @@ namespace CalbeRel.Locators
                 sRet += l.unit + ",";
                 sRet += l.lineOrSonde + ",";
                 if (l.depth != null)
-                    sRet += l.depth + ",";
+                    sRet += l.depth.Value.ToString(CultureInfo.InvariantCulture) + ",";
                 else
                     sRet += l.depth + "---" + ",";
                 if (l.latitude != null)
@@ -344,9 +344,8 @@ namespace CalbeRel.Locators
                 return false;
             }
 
-            this.ExtractLogFileData(csvLines);            
-
-            return true;
+            // False when a header label does not match or a reading does not parse.
+            return this.ExtractLogFileData(csvLines);
         }
 
         /// <summary>
@@ -502,7 +501,7 @@ namespace CalbeRel.Locators
                         // for a missing depth, becomes null.
                         try
                         {
-                            l.depth = double.Parse(fields[10]);
+                            l.depth = double.Parse(fields[10], CultureInfo.InvariantCulture);
                         }
                         catch
                         {
@@ -517,8 +516,8 @@ namespace CalbeRel.Locators
                         {
                             try
                             {
-                                l.latitude = LocatorFunctions.nmeaTodegrees(double.Parse(fields[11]));
-                                l.longitude = LocatorFunctions.nmeaTodegrees(double.Parse(fields[12]));
+                                l.latitude = LocatorFunctions.nmeaTodegrees(double.Parse(fields[11], CultureInfo.InvariantCulture));
+                                l.longitude = LocatorFunctions.nmeaTodegrees(double.Parse(fields[12], CultureInfo.InvariantCulture));
                             }
                             catch { }
                             // A position of exactly 0,0 counts as no fix and is cleared. Every
@@ -825,7 +824,7 @@ namespace CalbeRel.Locators
             string trackName, gpxTimeString;
             // Safe here, because getCentreLatLong found a fix and so lines is not empty. The track
             // time comes from the first reading even when that reading has no position.
-            gpxTimeString = this.lines[0].logDateTime.ToString("u");
+            gpxTimeString = this.lines[0].logDateTime.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
             trackName = gpxTimeString;
             try
             {
@@ -854,7 +853,7 @@ namespace CalbeRel.Locators
                         if (l.latitude == 0 && l.latitude != null)
                             if (l.longitude == 0 && l.longitude != null)
                                 continue;
-                        gpxTimeString = l.logDateTime.ToString("u");
+                        gpxTimeString = l.logDateTime.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
                         // Elevation is always written as 0. Coordinates use eight decimals and
                         // InvariantCulture so the XML attributes get a point as the decimal mark.
                         gpxDescription = string.Format("<trkpt lat=\"{0}\" lon=\"{1}\"><ele>{2}</ele><time>{3}</time></trkpt>",

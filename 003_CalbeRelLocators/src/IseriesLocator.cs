@@ -774,7 +774,8 @@ namespace CalbeRel.Locators
         #region Receive processing
         /// <summary>
         /// Identity strings come in two layouts that are told apart by where "DP" appears: at
-        /// offset 56 or at offset 0. Anything shorter than 61 characters is not an identity string.
+        /// offset 56 or at offset 0. Anything shorter than 61 characters, or 62 for the second
+        /// layout, whose time ends there, is not an identity string.
         /// </summary>
         private iSeriesContinuousMessageType getContinuousStringType(string str)
         {
@@ -788,7 +789,7 @@ namespace CalbeRel.Locators
                 {
                     return iSeriesContinuousMessageType.BT1;
                 }
-                else if ((str[0] == 'D') && (str[1] == 'P'))
+                else if ((str[0] == 'D') && (str[1] == 'P') && (str.Length >= 62))
                 {
                     return iSeriesContinuousMessageType.BT2;
                 }
@@ -1398,7 +1399,7 @@ namespace CalbeRel.Locators
                 else
                 {
                     double newDepth;
-                    if (double.TryParse(locLat, out newDepth))
+                    if (double.TryParse(locLat, NumberStyles.Any, CultureInfo.InvariantCulture, out newDepth))
                     {
                         fl.depth = newDepth;
                     }
@@ -1788,6 +1789,7 @@ namespace CalbeRel.Locators
 
                         string strFilename = "{0}sn{1:000000}_f{2}_{3}.CSV";
                         string localFilename = string.Format(strFilename, destPath, logFile.serialNumber, fileIndex, logFile.fileDateString);
+                        bool fileSaved = false;
 
                         try
                         {
@@ -1799,6 +1801,7 @@ namespace CalbeRel.Locators
                             }
 
                             logFile.writeCsvFile(localFilename, listSeparator);
+                            fileSaved = true;
 
                             // The finished CSV is marked read-only. Because of this, a later
                             // transfer of the same file has to clear the attribute before it can
@@ -1809,9 +1812,9 @@ namespace CalbeRel.Locators
                         {
                         }
 
-                        // The event fires with the filename even when the write above threw,
-                        // because that exception is swallowed.
-                        if (ReceivedFileEventHandler != null)
+                        // A file that could not be written is not reported, so it is never
+                        // queued for import.
+                        if (fileSaved && ReceivedFileEventHandler != null)
                         {
                             ReceivedFileEventHandler(localFilename);
                         }

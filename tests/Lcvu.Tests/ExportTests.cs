@@ -56,8 +56,10 @@ namespace selrovel.Tests
             string gpxFile = Path.Combine(folder, "track.gpx");
             Assert.Equal(ExportResult.Ok, file.writeGpxFile(gpxFile));
             string gpx = File.ReadAllText(gpxFile);
-            Assert.Contains("<trkpt lat=\"51.50000000\" lon=\"-0.25000000\"><ele>0</ele><time>2026-12-13 10:00:00Z</time></trkpt>", gpx);
-            Assert.Contains("<trkpt lat=\"51.52000000\" lon=\"-0.25000000\"><ele>0</ele><time>2026-12-13 10:00:02Z</time></trkpt>", gpx);
+            // GPX times are UTC in the xsd:dateTime form; the log times are the PC's local time.
+            Func<int, string> utc = second => start.AddSeconds(second).ToUniversalTime().ToString("s") + "Z";
+            Assert.Contains("<trkpt lat=\"51.50000000\" lon=\"-0.25000000\"><ele>0</ele><time>" + utc(0) + "</time></trkpt>", gpx);
+            Assert.Contains("<trkpt lat=\"51.52000000\" lon=\"-0.25000000\"><ele>0</ele><time>" + utc(2) + "</time></trkpt>", gpx);
         }
 
         [Fact]
@@ -94,7 +96,7 @@ namespace selrovel.Tests
             lines[6] = "Serial," + LogFiles.Serial;
             File.WriteAllLines(csv, lines);
             IseriesFile foreign = new IseriesFile();
-            foreign.readCsvFile(csv);
+            Assert.False(foreign.readCsvFile(csv));
             Assert.Equal("Tester", foreign.transferredBy);
             Assert.Null(foreign.serialNumber);
             Assert.Empty(foreign.lines);

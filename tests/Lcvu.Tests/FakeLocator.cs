@@ -23,6 +23,8 @@ namespace selrovel.Tests
 
         /// <summary>The model the identity string gives.</summary>
         public string Model = "650";
+        /// <summary>When set, a link first gets an identity string cut to this length before its CR.</summary>
+        public int CutIdentityLength;
         public int NewFileEnd = 3;
         public int OldFileStart = 10;
         public int OldFileEnd = 12;
@@ -96,7 +98,7 @@ namespace selrovel.Tests
                 {
                     TcpClient client = listener.AcceptTcpClient();
                     stream = client.GetStream();
-                    send(IdentityString());
+                    send((CutIdentityLength > 0 ? IdentityString().Substring(0, CutIdentityLength) + "\r" : "") + IdentityString());
                     byte[] buffer = new byte[1024];
                     string pending = "";
                     int count;

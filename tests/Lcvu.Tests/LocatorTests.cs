@@ -137,6 +137,17 @@ namespace selrovel.Tests
         }
 
         [Fact]
+        public void AnIdentityStringCutShortIsPassedOverUntilAWholeOneComes()
+        {
+            using (var harness = new LocatorHarness())
+            {
+                harness.device.CutIdentityLength = 60;
+                harness.Connect();
+                Assert.Equal(new DateTime(2026, 12, 13, 14, 30, 0), harness.identities[0].dateAndTime);
+            }
+        }
+
+        [Fact]
         public void SettingsAreSentAsFramedCommandsOnlyWhenReady()
         {
             using (var harness = new LocatorHarness())
@@ -244,6 +255,21 @@ namespace selrovel.Tests
                 Assert.Equal(-0.25, first.longitude.Value, 6);
                 Assert.Null(file.lines[1].depth);
                 Assert.Null(file.lines[1].latitude);
+            }
+        }
+
+        [Fact]
+        public void AFileThatCannotBeWrittenIsNotReportedAsReceived()
+        {
+            using (var harness = new LocatorHarness())
+            {
+                harness.EnterDownloadMode();
+                string taken = Path.Combine(harness.destination.TrimEnd('\\'), FakeLocator.Serial, "sn123456_f001_101226.CSV");
+                Directory.CreateDirectory(taken);
+                Assert.Equal(LocatorResult.Success, harness.currentLocator.getRangeOfFiles(1, 2));
+                harness.RunUntil(() => harness.currentLocator.status.downloadComplete);
+
+                Assert.EndsWith("sn123456_f002_131226.CSV", Assert.Single(harness.files));
             }
         }
 
