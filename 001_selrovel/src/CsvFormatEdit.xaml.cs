@@ -184,13 +184,16 @@ namespace selrovel
 
 
         /// <summary>
-        /// The separator is taken from the text box only at save time, so changing just the
-        /// separator never sets formatNeedsSaving.
+        /// The separator is taken from the text box only at save time, so a separator that
+        /// differs from the format's counts as a change to save. A failed write is reported.
         /// </summary>
         private void saveFormat(string formatName)
         {
             customFieldList.separator = textSeparator.Text;
-            CustomCsv.writeCustomCsvFormat(formatName, customFieldList);
+            if (CustomCsv.writeCustomCsvFormat(formatName, customFieldList) != CustomCsv.Result.Ok)
+            {
+                MessageBox.Show(UiStrings.ErrorWriting, UiStrings.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             formatNeedsSaving = false;
         }
 
@@ -220,7 +223,7 @@ namespace selrovel
         private void lbCustomFormatList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             //if the existing format has been changed then ask to save, discard or return to old format selection
-            if (formatNeedsSaving)
+            if (formatNeedsSaving || (textSeparator.Text != customFieldList.separator))
             {
                 if ((e.RemovedItems.Count > 0) && (e.RemovedItems[0] == lbCustomFormatList.SelectedValue))   //if the changes were committed on return then don't ask
                 {
@@ -233,9 +236,11 @@ namespace selrovel
                     UiStrings.Save, MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
                     if (saveCurrentSettings == MessageBoxResult.Cancel)
                     {
-                        // Putting the previous item back re-enters this handler, so the edits are
-                        // kept in memory.
+                        // The previous item is put back with this handler detached, so it neither
+                        // asks again nor reloads, and the edits are kept in memory.
+                        lbCustomFormatList.SelectionChanged -= lbCustomFormatList_SelectionChanged;
                         lbCustomFormatList.SelectedValue = e.RemovedItems[0];
+                        lbCustomFormatList.SelectionChanged += lbCustomFormatList_SelectionChanged;
                         return;
                     }
                     else if (saveCurrentSettings == MessageBoxResult.No)
@@ -257,9 +262,14 @@ namespace selrovel
             {
 
                
-                // The returned Result is not checked. A file with a bad header leaves
-                // customFieldList unchanged, so the grids keep showing the previous fields.
-                CustomCsv.readCustomCsvFormat((string)lbCustomFormatList.SelectedItem, ref customFieldList);
+                // A file that does not read is reported and shows no fields, so the previous
+                // format's fields are never shown or saved under its name.
+                if (CustomCsv.readCustomCsvFormat((string)lbCustomFormatList.SelectedItem, ref customFieldList) != CustomCsv.Result.Ok)
+                {
+                    MessageBox.Show(UiStrings.FailedReadFormat, UiStrings.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                    customFieldList.headerFields.Clear();
+                    customFieldList.bodyFields.Clear();
+                }
                 datagridCustomHeaderFieldList.Items.Refresh();
                 datagridCustomBodyFieldList.Items.Refresh();
                 textSeparator.Text = customFieldList.separator;                             //load separator on the display
@@ -275,7 +285,10 @@ namespace selrovel
                 if (textCreateFormatName.Text.Length > 0)
                 {
                     CustomCsvFormat testFormat = new CustomCsvFormat();
-                    CustomCsv.writeCustomCsvFormat(textCreateFormatName.Text, testFormat);
+                    if (CustomCsv.writeCustomCsvFormat(textCreateFormatName.Text, testFormat) != CustomCsv.Result.Ok)
+                    {
+                        MessageBox.Show(UiStrings.ErrorWriting, UiStrings.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                     displayCsvFormatList();
 
                 }
@@ -305,7 +318,7 @@ namespace selrovel
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            if (formatNeedsSaving)
+            if (formatNeedsSaving || (textSeparator.Text != customFieldList.separator))
             {
                 // No closes the window without saving; only Cancel keeps it open.
                 MessageBoxResult saveCurrentSettings = MessageBox.Show(string.Format(UiStrings.SaveFormat, lbCustomFormatList.SelectedItem),

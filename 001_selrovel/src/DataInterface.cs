@@ -262,6 +262,14 @@ namespace selrovel
             long activityId, logId;    
             DateTime dtDate;
 
+            // The CSV file is read before the connection is opened. A file that does not read
+            // whole, or cannot be read, is not imported.
+            if (!f.readCsvFile(fileName))
+            {
+                ErrorLogger.log("importCsvFileToDatabase", ErrorLogger.LogType.Exception, "Not a readable log file -- " + fileName);
+                return false;
+            }
+
             // The connection is opened before the try blocks, so an open failure throws to the
             // caller instead of returning false.
             SQLiteConnection con = new SQLiteConnection("Data Source=" + dbFileName );
@@ -270,9 +278,6 @@ namespace selrovel
             SQLiteCommand cmd = new SQLiteCommand(con);
             SQLiteTransaction trans = null;
 
-            // The CSV file is read outside the try blocks, so a read failure also reaches the
-            // caller.
-            f.readCsvFile(fileName);
             string strCmd = "";
             string strFields, strValues;
             string fileOnly = Path.GetFileNameWithoutExtension(fileName);
@@ -280,6 +285,9 @@ namespace selrovel
 
             try
             {
+                // The activity and all its log rows go in one transaction, so a file is stored
+                // either whole or not at all.
+                trans = con.BeginTransaction();
                 // Dates are written as text in "yyyy-MM-dd HH:mm:ss" form, so string comparison in
                 // the report queries matches time order.
                 dtDate = convertIseriesDate(f.fileDateString);
@@ -306,19 +314,15 @@ namespace selrovel
             catch(Exception e)
             {
                 ErrorLogger.log("importCsvFileToDatabase", ErrorLogger.LogType.Exception, e.Message + " -- " + fileName);
+                if (trans != null) trans.Rollback();
                 con.Close();
                 return false;
             }
 
-            // The activity insert is not inside the transaction. If a log insert later fails, the
-            // activity row stays without logs.
             activityId = con.LastInsertRowId;
 
             try
             {
-                // All log rows go in one transaction, so a file's logs are stored either all
-                // together or not at all.
-                trans = con.BeginTransaction();
                 foreach (IseriesFileLine l in f.lines)
                 {
                     strFields = "ActivityId, LogDate";
@@ -346,7 +350,7 @@ namespace selrovel
 
                     strFields = "LogId, Signal, Depth";
                     // nullable writes a literal null for a missing depth. Otherwise the value is
-                    // formatted by ToString using the current culture.
+                    // written with a point as the decimal mark, whatever the current culture.
                     strValues = string.Format("{0},{1},{2}", logId, l.signal,nullable(l.depth));
                     strCmd = "INSERT INTO Measurements (" + strFields + ") VALUES (" + strValues + ");";
                     cmd.CommandText = strCmd;
@@ -369,8 +373,7 @@ namespace selrovel
             catch(Exception e)
             {
                 ErrorLogger.log("importCsvFileToDatabase", ErrorLogger.LogType.Exception, e.Message + " -- " + fileName);
-                // Rolls back every log insert for this file. The activity row inserted earlier is
-                // not removed.
+                // Rolls back the activity row and every log insert for this file.
                 trans.Rollback();
                 con.Close();
                 return false;
@@ -526,7 +529,7 @@ namespace selrovel
         static public string nullable(object item)
         {
             if (item == null) return "null";
-            return item.ToString();
+            return Convert.ToString(item, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>

@@ -250,8 +250,9 @@ namespace selrovel
                 dr["Name"] = modes[i];
                 dr["Mode"] = i;
                 dr["Period"] = new TimeSpan(0, 0, values[i]);
-                // Share of the mode-tagged time. For example, 90 of 360 seconds gives 25.
-                float fPerc = 100.0f * ((float)values[i] / (float)totalPeriod);
+                // Share of the mode-tagged time. For example, 90 of 360 seconds gives 25. With no
+                // mode-tagged time every share is 0.
+                float fPerc = (totalPeriod == 0) ? 0 : 100.0f * ((float)values[i] / (float)totalPeriod);
                 // Poor by default. Average then Good override it in turn, so Good wins when both
                 // thresholds are met. For example, average 30 and good 60 rate 45% as Average.
                 int eval = (int)UsageCriteria.Poor;
@@ -271,9 +272,9 @@ namespace selrovel
                 ds.Tables["tablePie01"].Rows.Add(dr);
             }
 
-            // The second chart measures usage against one hour. Slot 0 ("None") takes the
-            // remainder, for example 3600 - 900 = 2700 s.
-            int periodDesired = 3600; 
+            // The second chart measures usage against one hour, or against the day's use when that
+            // is longer. Slot 0 ("None") takes the remainder, for example 3600 - 900 = 2700 s.
+            int periodDesired = Math.Max(3600, totalPeriod); 
             int[] values2 = new int[8]
             {
                 periodDesired - totalPeriod,

@@ -217,8 +217,9 @@ namespace selrovel
                 dr["Name"] = modes[i];
                 dr["Mode"] = i;
                 dr["Period"] = new TimeSpan(0, 0, values[i]);
-                // Percent of mode-tagged time. For example, 90 of 360 seconds gives 25.
-                float fPerc = 100.0f * ((float)values[i] / (float)totalPeriod);
+                // Percent of mode-tagged time. For example, 90 of 360 seconds gives 25. With no
+                // mode-tagged time every share is 0.
+                float fPerc = (totalPeriod == 0) ? 0 : 100.0f * ((float)values[i] / (float)totalPeriod);
                 // Poor unless a threshold is reached. Good is checked last, so it takes precedence
                 // over Average.
                 int eval = (int)UsageCriteria.Poor;

@@ -76,6 +76,7 @@ namespace selrovel
 
 		// Used for cabletracks communication and to remember sender settings
 		private CableTracksComms cableTracksLink = new CableTracksComms();
+		private bool cableTracksHandlersAdded = false;
 		private FrequencyCode lsmFrequencyCode;
 
         // Used for reading comms packets
@@ -327,7 +328,7 @@ namespace selrovel
 			{
 				// Date and time are kept as one setting. A missing date or a time text that does
 				// not parse falls back to the current time.
-				Properties.Settings.Default.RptIncDateTime = (DateTime)datepickerIncRepDate.SelectedDate + TimeSpan.Parse( tbIncRepTime.Text );
+				Properties.Settings.Default.RptIncDateTime = (DateTime)datepickerIncRepDate.SelectedDate + DateTime.Parse( tbIncRepTime.Text ).TimeOfDay;
 			} catch
 			{
 				Properties.Settings.Default.RptIncDateTime = DateTime.Now;
@@ -867,7 +868,7 @@ namespace selrovel
 			itemRefreshFolder.Click += new RoutedEventHandler( TreeMenuClick );
 
 			// If no item is selected
-			if ( treeItem.Focus() == false )
+			if ( treeItem == null || treeItem.Focus() == false )
 			{ return; }
 
 			// Cannot get text from a folder like Visible Locators
@@ -2437,7 +2438,7 @@ namespace selrovel
 				cableTracksLink.setSenderDepartment(txtSenderDepartment.Text);
 				cableTracksLink.setUserName(txtUserName.Text);
 				// SelectedValue is null before the department list has loaded; the
-				// NullReferenceException is logged by the catch.
+				// NullReferenceException is logged and shown by the catch.
 				cableTracksLink.setUserDepartment(comboUserDept.SelectedValue.ToString());
 				cableTracksLink.setSerialNumber(theFile.serialNumber);
 
@@ -2452,6 +2453,7 @@ namespace selrovel
 			} catch ( Exception theException )
 			{
 				ErrorLogger.log("menuitemTransferToLSM_Click", ErrorLogger.LogType.Exception, theException.Message);
+				MessageBox.Show( theException.Message, StringTables.UiStrings.LsmError, MessageBoxButton.OK, MessageBoxImage.Error );
 			}
 		}
 
@@ -2683,18 +2685,22 @@ namespace selrovel
 		/// </summary>
 		private void SetUpWebComms()
 		{
-			// Handlers are added on every call, and chkLsmEnableUse_Click calls this each time the
-			// box is ticked.
+			// chkLsmEnableUse_Click calls this each time the box is ticked, so the handlers are
+			// added on the first call only.
 			if ( Properties.Settings.Default.LsmEnableUse == true )
 			{
 				// Web link from the LsmUrl setting
 				cableTracksLink.setUrl(Properties.Settings.Default.LsmUrl);
 
 				// Callbacks
-				cableTracksLink.addSenderInformationEventHandler( new CableTracksComms.SenderInformationDelegate( senderInformationEventHandler ) );
-				cableTracksLink.addLocatorInformationEventHandler( new CableTracksComms.LocatorInformationDelegate( locatorInformationEventHandler ) );
-				cableTracksLink.addUploadLogFileEventHandler( new CableTracksComms.UploadLogFileDelegate( uploadLogFileEventHandler ) );
-				cableTracksLink.addProcessStatusEventHandler( new CableTracksComms.ProcessStatusDelegate( processStatusEventHandler ) );
+				if ( !cableTracksHandlersAdded )
+				{
+					cableTracksLink.addSenderInformationEventHandler( new CableTracksComms.SenderInformationDelegate( senderInformationEventHandler ) );
+					cableTracksLink.addLocatorInformationEventHandler( new CableTracksComms.LocatorInformationDelegate( locatorInformationEventHandler ) );
+					cableTracksLink.addUploadLogFileEventHandler( new CableTracksComms.UploadLogFileDelegate( uploadLogFileEventHandler ) );
+					cableTracksLink.addProcessStatusEventHandler( new CableTracksComms.ProcessStatusDelegate( processStatusEventHandler ) );
+					cableTracksHandlersAdded = true;
+				}
 
 				// Automatically retrieve fleet information
 				getLsmSenderInformation();
@@ -2738,6 +2744,9 @@ namespace selrovel
 					new Action(
 						delegate ()
 						{
+							// Read before the refresh, whose selections save to the setting
+							string savedDept = Properties.Settings.Default.LsmUserDepartment;
+
 							// Refresh list
 							comboUserDept.Items.Clear();
 							foreach (Department nextDept in senderInfo.Departments)
@@ -2751,7 +2760,7 @@ namespace selrovel
 							// Select previous setting if available
 							foreach (string item in comboUserDept.Items)
 							{
-								if (item == Properties.Settings.Default.LsmUserDepartment)
+								if (item == savedDept)
 								{
 									comboUserDept.SelectedItem = item;
 								}
@@ -2761,6 +2770,9 @@ namespace selrovel
 				return;
 			} else
 			{
+				// Read before the refresh, whose selections save to the setting
+				string savedDept = Properties.Settings.Default.LsmUserDepartment;
+
 				// Refresh list
 				comboUserDept.Items.Clear();
 				foreach ( Department nextDept in senderInfo.Departments )
@@ -2772,7 +2784,7 @@ namespace selrovel
 				// Select previous setting if available
 				foreach ( string item in comboUserDept.Items )
 				{
-					if ( item == Properties.Settings.Default.LsmUserDepartment )
+					if ( item == savedDept )
 					{
 						comboUserDept.SelectedItem = item;
 					}
@@ -3055,6 +3067,7 @@ namespace selrovel
 			} catch ( Exception theException )
 			{
 				ErrorLogger.log("btnLsmUploadFile_Click", ErrorLogger.LogType.Exception, theException.Message);
+				MessageBox.Show( theException.Message, StringTables.UiStrings.LsmError, MessageBoxButton.OK, MessageBoxImage.Error );
 			}
 		}
 
@@ -3135,6 +3148,7 @@ namespace selrovel
 			} catch ( Exception theException )
 			{
 				ErrorLogger.log("btnLsmUploadFolder_Click", ErrorLogger.LogType.Exception, theException.Message);
+				MessageBox.Show( theException.Message, StringTables.UiStrings.LsmError, MessageBoxButton.OK, MessageBoxImage.Error );
 			}
 		}
 
@@ -3159,8 +3173,8 @@ namespace selrovel
 			try
 			{
 				datepickerIncRepDate.SelectedDate = Properties.Settings.Default.RptIncDateTime.Date;
-				// The time is shown with ToShortTimeString; it has to parse back with
-				// TimeSpan.Parse when the report is created or the settings are saved.
+				// The time is shown with ToShortTimeString; it parses back, AM/PM and all, with
+				// DateTime.Parse when the report is created or the settings are saved.
 				tbIncRepTime.Text = Properties.Settings.Default.RptIncDateTime.ToShortTimeString();
 			} catch
 			{
@@ -3261,7 +3275,7 @@ namespace selrovel
 			// Merge two GUI items into one datetime
 			try
 			{
-				incidentReport.incidentTime = (DateTime)datepickerIncRepDate.SelectedDate + TimeSpan.Parse( tbIncRepTime.Text );
+				incidentReport.incidentTime = (DateTime)datepickerIncRepDate.SelectedDate + DateTime.Parse( tbIncRepTime.Text ).TimeOfDay;
 			} catch
 			{
 				MessageBox.Show( StringTables.UiStrings.SelectDateTime, StringTables.UiStrings.Error, MessageBoxButton.OK, MessageBoxImage.Error );
@@ -4050,10 +4064,10 @@ namespace selrovel
 			// refresh if some new devices have been added to the database
 			if ( refreshFleetTree == true )
 			{
-				// The flag is cleared only after the rebuild. A flag set by the worker during the
-				// rebuild is then lost until the next import.
-				PopulateFleetLocatorList();
+				// The flag is cleared before the rebuild, so a flag set by the worker during the
+				// rebuild brings another one on the next tick.
 				refreshFleetTree = false;
+				PopulateFleetLocatorList();
 			}
 		}
 

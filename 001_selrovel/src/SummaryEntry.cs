@@ -8,9 +8,10 @@ namespace selrovel
     public class SummaryEntry
     {
         /// <summary>
-        /// EST result of a period; the report keeps the greatest value seen.
+        /// EST result of a period; the report keeps the greatest value seen, so the worst result,
+        /// a failure, is the greatest.
         /// </summary>
-        public enum ReportEst { No = 0, Fail = 1, Pass = 2 };
+        public enum ReportEst { No = 0, Pass = 1, Fail = 2 };
 
         /// <summary>
         /// Holds the values of one entry in the Summary Report, keyed by fileIndex, with its time

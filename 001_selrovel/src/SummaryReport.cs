@@ -112,8 +112,8 @@ namespace selrovel
             SummaryEntry summaryEntry = null;
             // A new period starts only when FileIndex changes from the previous row, so rows must
             // arrive grouped by FileIndex. An index that comes back after another one starts a
-            // second entry.
-            int previousLogIndex = 0;
+            // second entry. No file has index -1, so the first row always starts a period.
+            int previousLogIndex = -1;
             int currentLogIndex = 0;
             int estResult = 0;
 
@@ -137,6 +137,8 @@ namespace selrovel
                         summaryEntry.startTime = DataInterface.convertToDateTime(row["LogDate"]);
                         summaryEntry.fileIndex = currentLogIndex;
                         previousLogIndex = currentLogIndex;
+                        // The last row's result of the previous period does not carry over.
+                        estResult = (int)SummaryEntry.ReportEst.No;
                         logEntries.Add(summaryEntry);
                     }
 
@@ -148,7 +150,7 @@ namespace selrovel
                     summaryEntry.calDue = (int)row["CalDue"];
 
                     // The upper-cased prefix makes the match case-insensitive. Text matching none
-                    // of the prefixes leaves estResult unchanged.
+                    // of the prefixes leaves estResult as the period's previous row set it.
                     if (row["EST"].ToString().ToUpper().StartsWith("NO"))
                     {
                         estResult = (int)SummaryEntry.ReportEst.No;  // 0
@@ -156,12 +158,12 @@ namespace selrovel
 
                     if (row["EST"].ToString().ToUpper().StartsWith("YES/ERR"))
                     {
-                        estResult = (int)SummaryEntry.ReportEst.Fail; // 1
+                        estResult = (int)SummaryEntry.ReportEst.Fail; // 2
                     }
 
                     if (row["EST"].ToString().ToUpper().StartsWith("YES/PAS"))
                     {
-                        estResult = (int)SummaryEntry.ReportEst.Pass; // 2
+                        estResult = (int)SummaryEntry.ReportEst.Pass; // 1
                     }
 
                     // The logged results is only an enum because we

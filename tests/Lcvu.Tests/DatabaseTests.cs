@@ -2,8 +2,10 @@ using CalbeRel.Locators;
 using selrovel.Data;
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace selrovel.Tests
@@ -82,6 +84,52 @@ namespace selrovel.Tests
             Assert.Equal(3, query("SELECT * FROM Logs").Rows.Count);
             string log = File.ReadAllText(Directory.GetFiles(folder, "*_*.csv").Single(f => !f.EndsWith(".CSV")));
             Assert.Contains("\"importCsvFileToDatabase\",\"Exception\"", log);
+        }
+
+        [Fact]
+        public void AnImportThatFailsStoresNothingAndTheFileCanBeImportedLater()
+        {
+            string folder = LogFiles.NewDatabase();
+            string csv = LogFiles.Write(folder, 7, start, modes);
+            string[] lines = File.ReadAllLines(csv);
+
+            // A reading that does not parse: the file is not taken in part.
+            File.WriteAllLines(csv, lines.Select((l, i) => i == 12 ? l.Replace(",No,8,", ",No,x,") : l));
+            Assert.False(DataInterface.importCsvFileToDatabase(csv));
+            Assert.Empty(query("SELECT * FROM Activities").Rows.Cast<DataRow>());
+
+            // A log row refused by the database takes the activity row back with it.
+            File.WriteAllLines(csv, lines);
+            new SQLiteDatabase(DataInterface.getDatabaseFileName()).ExecuteNonQuery(
+                "CREATE TRIGGER refuse BEFORE INSERT ON Measurements BEGIN SELECT RAISE(ABORT, 'refused'); END");
+            Assert.False(DataInterface.importCsvFileToDatabase(csv));
+            Assert.Empty(query("SELECT * FROM Activities").Rows.Cast<DataRow>());
+            Assert.Empty(query("SELECT * FROM Logs").Rows.Cast<DataRow>());
+
+            new SQLiteDatabase(DataInterface.getDatabaseFileName()).ExecuteNonQuery("DROP TRIGGER refuse");
+            Assert.True(DataInterface.importCsvFileToDatabase(csv));
+            Assert.Equal(3, query("SELECT * FROM Logs").Rows.Count);
+        }
+
+        [Fact]
+        public void ACommaDecimalCultureWritesReadsAndStoresTheDecimalsAsThePointCultureDoes()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                string folder = LogFiles.NewDatabase();
+                Assert.True(DataInterface.importCsvFileToDatabase(LogFiles.Write(folder, 7, start, modes)));
+                Assert.Equal(new object[] { 1.5, DBNull.Value, 3.5 },
+                    query("SELECT Depth FROM Logs JOIN Measurements USING(LogId) ORDER BY LogDate").AsEnumerable().Select(r => r["Depth"]));
+                DataTable locations = query("SELECT Latitude, Longitude FROM Locations ORDER BY Latitude");
+                Assert.Equal(51.5, (double)locations.Rows[0]["Latitude"], 6);
+                Assert.Equal(-0.25, (double)locations.Rows[0]["Longitude"], 6);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -151,6 +151,41 @@ namespace selrovel.Tests
         }
 
         [Fact]
+        public void IncidentReportOfADayOverAnHourLongGivesTheSecondChartNoNegativeShare()
+        {
+            string folder = LogFiles.NewDatabase();
+            Assert.True(DataInterface.importCsvFileToDatabase(LogFiles.Write(folder, 1, day.AddHours(8),
+                Enumerable.Repeat("Power", 3000).Concat(Enumerable.Repeat("Radio", 1000)).ToArray())));
+            string xmlFile = Path.GetTempFileName();
+
+            Assert.Equal(IncidentReport.ResultCode.Ok, new IncidentReport { serialNumber = LogFiles.Serial, incidentTime = day.AddHours(9) }.createReport(xmlFile));
+
+            DataTable pie = readReport("IncidentReportDataSet.xsd", xmlFile).Tables["tablePie02"];
+            Assert.Equal(new object[] { TimeSpan.Zero, TimeSpan.FromSeconds(3000), TimeSpan.FromSeconds(1000) }, pie.AsEnumerable().Take(3).Select(r => r["Period"]));
+            Assert.Equal(new[] { 0f, 75f, 25f }, pie.AsEnumerable().Take(3).Select(r => (float)r["Percentage"]));
+        }
+
+        [Fact]
+        public void SummaryReportKeepsAFailOverALaterPassAndStartsEachFileWithNoEst()
+        {
+            string folder = LogFiles.NewDatabase();
+            string first = LogFiles.Write(folder, 0, day.AddHours(9), new[] { "Power", "Radio", "Auto" });
+            string[] lines = File.ReadAllLines(first);
+            lines[11] = lines[11].Replace(",12,No,", ",12,Yes/ERR,");
+            File.WriteAllLines(first, lines);
+            Assert.True(DataInterface.importCsvFileToDatabase(first));
+            // "Yes/" is what a download writes for an EST that neither failed nor passed.
+            Assert.True(DataInterface.importCsvFileToDatabase(LogFiles.Write(folder, 1, day.AddHours(10), new[] { "Power" }, "Yes/")));
+            string xmlFile = Path.GetTempFileName();
+
+            Assert.Equal(SummaryReport.ResultCode.Ok, new SummaryReport { serialNumber = LogFiles.Serial }.createReport(xmlFile));
+
+            DataSet report = readReport("SummaryReportDataSet.xsd", xmlFile);
+            Assert.Equal(new object[] { 0, 1 }, column(report, "tableSummaryInfo", "FileIndex"));
+            Assert.Equal(new object[] { "Fail", "No" }, column(report, "tableSummaryInfo", "EST"));
+        }
+
+        [Fact]
         public void ReportsGiveNoLogsForAnUnknownSerialAndNoSchemaWithoutTheSchemaFolder()
         {
             importLogs();
