@@ -368,8 +368,8 @@ namespace CalbeRel.CableTracks
         }
 
         /// <summary>
-        /// Uploads the file at paramFileName as a multipart form. Unlike the other requests, the
-        /// HTTP call is not inside a try block.
+        /// Uploads the file at paramFileName as a multipart form. A file that cannot be read, or a
+        /// request that fails, is answered to the handler as an Exception.
         /// </summary>
         private void uploadLogFileThread()
         {
@@ -389,7 +389,14 @@ namespace CalbeRel.CableTracks
 
             // The multipart helper takes an array but is given exactly one file here.
             string[] files = { paramFileName };
-            reply = UploadFilesToRemoteUrl(paramUrl, files, nvc);
+            try
+            {
+                reply = UploadFilesToRemoteUrl(paramUrl, files, nvc);
+            }
+            catch
+            {
+                responseCode = ResponseCode.Exception;
+            }
 
             // We need to send back to the CalbeRel event handler a confirmation
             // that the file was uploaded. But this must be encoded in the Json we
@@ -534,7 +541,14 @@ namespace CalbeRel.CableTracks
             nvc["UserName"] = paramUserName;
             nvc["UserDepartment"] = paramUserDepartment;
 
-            reply = UploadFileStreamToRemoteUrl(paramUrl, paramFileStream, paramFileName, nvc);
+            try
+            {
+                reply = UploadFileStreamToRemoteUrl(paramUrl, paramFileStream, paramFileName, nvc);
+            }
+            catch
+            {
+                responseCode = ResponseCode.Exception;
+            }
 
             // We need to send back to the CalbeRel event handler a confirmation
             // that the file was uploaded. But this must be encoded in the Json we

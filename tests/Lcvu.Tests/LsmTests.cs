@@ -137,6 +137,13 @@ namespace selrovel.Tests
             Assert.Equal("sn123456_f002_141226.csv: 1 readings taken in", processStatus(fromStream.Process.ID.ToString()).Process.Message);
 
             Assert.Equal(ResponseCode.InvalidProcessID, processStatus("999").ResponseCode);
+
+            // A file that cannot be read, or a service that cannot be reached, is answered as an
+            // Exception.
+            Assert.Equal(ResponseCode.Exception, uploadFile(Path.Combine(folder, "missing.CSV"), LogFiles.Serial).ResponseCode);
+            service.Stop();
+            cableTracksLink.setFileStream(new MemoryStream(Encoding.ASCII.GetBytes(file.getCsvFileString())));
+            Assert.Equal(ResponseCode.Exception, reply<UploadReply>(cableTracksLink.uploadLogFileStream).ResponseCode);
         }
 
         [Fact]
