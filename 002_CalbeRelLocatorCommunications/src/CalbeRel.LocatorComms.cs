@@ -432,6 +432,9 @@ namespace CalbeRel.LocatorCommunications
                 for (i = 0; i < e.Devices.Count; i++)
                 {
                     wcl.wclBluetoothDevice device = e.Devices[i];
+                    // Cleared for each device, so a name that cannot be read is not the previous
+                    // device's name.
+                    deviceName = "";
                     device.GetName(e.Radio, ref deviceName);
 
                     BluetoothLocatorIdentity locatorID = new BluetoothLocatorIdentity();

@@ -1,7 +1,8 @@
 // Stand-in for the wcl Bluetooth library, which cannot be had here. It holds only the members that
 // BluetoothLocatorManager calls. There is one radio; a discovery lists the devices named in the
 // environment variable WCL_STANDIN_DEVICES ("name=host:port;..."), each device's Address being its
-// host:port; a client connects to that address over TCP. Pairing always succeeds.
+// host:port; a device listed with no name is one whose name cannot be read. A client connects to
+// that address over TCP. Pairing always succeeds.
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
@@ -14,6 +15,7 @@ namespace wcl
         public const int WCL_E_SUCCESS = 0;
         public const int WCL_E_DISCOVERY_ACTIVE = 1;
         public const int WCL_E_CONNECT_FAILED = 2;
+        public const int WCL_E_NAME_NOT_READ = 3;
 
         public static void wclShowError(int error)
         {
@@ -80,8 +82,13 @@ namespace wcl
         public string Address { get; set; }
         public event wclBluetoothDevicePINRequestEventHandler OnPINRequest;
 
+        /// <summary>
+        /// A name that cannot be read leaves deviceName as it was.
+        /// </summary>
         public int GetName(wclBluetoothRadio radio, ref string deviceName)
         {
+            if (name == "")
+                return wclErrors.WCL_E_NAME_NOT_READ;
             deviceName = name;
             return wclErrors.WCL_E_SUCCESS;
         }

@@ -103,7 +103,8 @@ namespace selrovel.Tests
         [Fact]
         public void DiscoveryListsOnlyDevicesNamedIseriesInAnyCase()
         {
-            using (var harness = new LocatorHarness("iSeries654321=127.0.0.1:1;PHONE=127.0.0.1:2;ISER=127.0.0.1:3"))
+            // The second device's name cannot be read.
+            using (var harness = new LocatorHarness("iSeries654321=127.0.0.1:1;=127.0.0.1:4;PHONE=127.0.0.1:2;ISER=127.0.0.1:3"))
             {
                 harness.Discover();
                 var found = Assert.Single(harness.bluetoothManager.locatorList);
