@@ -284,8 +284,8 @@ namespace selrovel
                 // by an empty one, because StreamWriter replaces the file.
                 if (textCreateFormatName.Text.Length > 0)
                 {
-                    CustomCsvFormat testFormat = new CustomCsvFormat();
-                    if (CustomCsv.writeCustomCsvFormat(textCreateFormatName.Text, testFormat) != CustomCsv.Result.Ok)
+                    CustomCsvFormat newFormat = new CustomCsvFormat();
+                    if (CustomCsv.writeCustomCsvFormat(textCreateFormatName.Text, newFormat) != CustomCsv.Result.Ok)
                     {
                         MessageBox.Show(UiStrings.ErrorWriting, UiStrings.Error, MessageBoxButton.OK, MessageBoxImage.Error);
                     }

@@ -17,7 +17,7 @@ namespace selrovel
         /// setDatabasePath.
         /// </summary>
         private const string DB_FILE_NAME = "locator.db";
-        static string dbFileName = "locator.db";
+        static string dbFileName = DB_FILE_NAME;
         static string dbPath = "";
 
         /// <summary>
@@ -192,12 +192,12 @@ namespace selrovel
             string[] fleetLocators = new string[0];
             DataTable dt;
             SQLiteDatabase sq;
-            string VSQL;
+            string sql;
             try
             {
                 sq = new SQLiteDatabase(dbFileName);
-                VSQL = "SELECT DISTINCT SerialNumber from Activities ORDER BY SerialNumber;";
-                dt = sq.GetDataTable(VSQL);
+                sql = "SELECT DISTINCT SerialNumber from Activities ORDER BY SerialNumber;";
+                dt = sq.GetDataTable(sql);
             }
             catch
             {
@@ -256,8 +256,6 @@ namespace selrovel
         public static bool importCsvFileToDatabase(string fileName)
         {
             IseriesFile f = new IseriesFile();
-            DataTable dtActivity;
-            dtActivity = new DataTable();
 
             long activityId, logId;    
             DateTime dtDate;
@@ -441,10 +439,10 @@ namespace selrovel
             SQLiteDatabase sq = new SQLiteDatabase(dbFileName);
             DataTable dt = new DataTable();
             string startDate, endDate;
-            TimeSpan oneMinute =  new TimeSpan(0, minutesAround, 0);
-            DateTime startDateTime = incidentTime - oneMinute;
+            TimeSpan halfWindow =  new TimeSpan(0, minutesAround, 0);
+            DateTime startDateTime = incidentTime - halfWindow;
             startDate = startDateTime.ToString("yyyy-MM-dd HH:mm:ss");
-            endDate = (incidentTime + oneMinute).ToString("yyyy-MM-dd HH:mm:ss");
+            endDate = (incidentTime + halfWindow).ToString("yyyy-MM-dd HH:mm:ss");
 
             try
             {
@@ -484,12 +482,12 @@ namespace selrovel
         }
 
         /// <summary>
-        /// On OK, folderName is replaced with the chosen file path. On cancel it is left unchanged.
+        /// On OK, fileName is replaced with the chosen file path. On cancel it is left unchanged.
         /// </summary>
-        public static bool getOpenFileName(ref string folderName, string extension, string filter)
+        public static bool getOpenFileName(ref string fileName, string extension, string filter)
         {
             Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog();
-            dlg.FileName = folderName;
+            dlg.FileName = fileName;
             dlg.DefaultExt = extension;
             dlg.Filter = filter;
 
@@ -502,7 +500,7 @@ namespace selrovel
                 return false;
             }
 
-            folderName = dlg.FileName;
+            fileName = dlg.FileName;
             return true;
         }
 

@@ -326,7 +326,7 @@ namespace selrovel
             {
                 // One entry per second across incidentMinutes before and after the incident. For
                 // example, 5 minutes gives 601 entries from -5.0 to +5.0 minutes.
-                TimelineEntry[] t = new TimelineEntry[(int)(incidentMinutes * 2 * 60) + 1];
+                TimelineEntry[] t = new TimelineEntry[incidentMinutes * 2 * 60 + 1];
 
                 for (int i = 0; i < t.Length; i++)
                 {
@@ -338,8 +338,8 @@ namespace selrovel
                 TimeSpan timeDiff = new TimeSpan();
                 foreach (DataRow dr in timeLine.Rows)
                 {
-                    DateTime ldu = (DateTime)dr["LogDate"];
-                    timeDiff = ldu - incidentTime;
+                    DateTime logTime = (DateTime)dr["LogDate"];
+                    timeDiff = logTime - incidentTime;
                     // The incident second sits at index incidentMinutes * 60. Rows before the
                     // window give a negative index, and rows after it an index past the end.
                     int index = (int)timeDiff.TotalSeconds + incidentMinutes * 60;

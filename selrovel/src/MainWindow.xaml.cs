@@ -1002,9 +1002,8 @@ namespace selrovel
 		private void connectLocator()
 		{
 			// Currently selected tree item
-			TreeViewItem treeItem = new TreeViewItem();
 			// SelectedItem is null with no selection; the null check below handles that case.
-			treeItem = (TreeViewItem)treeLocators.SelectedItem;
+			TreeViewItem treeItem = (TreeViewItem)treeLocators.SelectedItem;
 
 			if ( treeItem == null )
 			{
@@ -1035,7 +1034,7 @@ namespace selrovel
 			}
 
 			// Now correct tab is definitely visible
-			var locatorName = GetLocatorTreeItemText( treeItem ); ;
+			var locatorName = GetLocatorTreeItemText( treeItem );
 			SelectTab( "tabLocator" );
 
 			// Only change locator if different to last
@@ -1224,14 +1223,14 @@ namespace selrovel
 		/// <param name="e"></param>
 		private void btnChangeSetting_Click( object sender, RoutedEventArgs e )
 		{
-			string sender_client;
+			string buttonName;
 			string retrievedValue;
 
 			// Check which button was pressed
 			if ( e.Source is Button )
 			{
 				var button = (Button)e.Source;
-				sender_client = button.Name;
+				buttonName = button.Name;
 			} else
 			{
 				return;
@@ -1239,7 +1238,7 @@ namespace selrovel
 
             GetValueWindow newValueWindow = new GetValueWindow();
 
-			switch ( sender_client )
+			switch ( buttonName )
 			{
 				case "btnConfDateTime":
 					var dateTime = DateTime.Now;
@@ -1559,9 +1558,6 @@ namespace selrovel
 		/// <param name="EventArgs"></param>
 		private void bluetoothDataReceived( byte[] data )
 		{
-			Encoding ascii = Encoding.ASCII;
-			string dataStr = ascii.GetString( data );
-
 			// Push data to CDL packet parser
 			currentLocator.getReceiveDataFromChannel();
 		}
@@ -2474,7 +2470,7 @@ namespace selrovel
 				DateTime dateToSearch = (DateTime)selectedDate;
 
 				// The resulting range arrives through locatorGotFileList with the source
-				// FileDateSearch.
+				// DateSearchFileList.
 				currentLocator.getFileRangeForDate( dateToSearch );
 			}
 			else
@@ -2490,7 +2486,7 @@ namespace selrovel
 		/// <param name="e"></param>
 		private void btnImportFileToDb_Click( object sender, RoutedEventArgs e )
 		{
-			string defaultExt = "*.csv";
+			string fileName = "*.csv";
 			Cursor oldCursor = this.Cursor;
 
 			// Warn if import is running
@@ -2501,7 +2497,7 @@ namespace selrovel
 			}
 
 			// Get file from the user
-			if ( DataInterface.getOpenFileName( ref defaultExt, "*.csv", "Text documents (.csv)|*.csv" ) == false )
+			if ( DataInterface.getOpenFileName( ref fileName, "*.csv", "Text documents (.csv)|*.csv" ) == false )
 			{
 				return;
 			}
@@ -2510,7 +2506,7 @@ namespace selrovel
 			this.Cursor = Cursors.Wait;
 
 			// Import file to database
-			if ( DataInterface.importCsvFileToDatabase( defaultExt ) == true )
+			if ( DataInterface.importCsvFileToDatabase( fileName ) == true )
 			{
 				MessageBox.Show( StringTables.UiStrings.SuccessImport, StringTables.UiStrings.Information, MessageBoxButton.OK, MessageBoxImage.Information );
 			} else
@@ -2540,7 +2536,6 @@ namespace selrovel
 			importInProgress = true;
 			// The *.CSV pattern is not case-sensitive on Windows, so .csv files match as well.
 			var files = Directory.GetFiles(folderName + "\\", "*.CSV");
-			var progress = 0;
 
 			// Import all csv files in user selected folder
 			foreach ( string nextFile in files )
@@ -2552,7 +2547,6 @@ namespace selrovel
 				{
 					failTotal++;
 				}
-				progress++;
 			}
 
 			// Reset import flag
@@ -3692,7 +3686,7 @@ namespace selrovel
             lblIncRepAvgPc.Content = selrovel.StringTables.UiStrings.AveragePc;
             lblLatRep.Content = selrovel.StringTables.UiStrings.Lat;
             lblLatRepSerial.Content = selrovel.StringTables.UiStrings.SerialNumber;
-            lblIncRepDates.Content = selrovel.StringTables.UiStrings.DateFromTo;
+            lblLatRepDates.Content = selrovel.StringTables.UiStrings.DateFromTo;
             lblLatRepFor.Content = selrovel.StringTables.UiStrings.ReportFor;
             lblLatRepPerformance.Content = selrovel.StringTables.UiStrings.PerformanceCriteria;
             lblLatRepGoodPc.Content = selrovel.StringTables.UiStrings.GoodPc;
@@ -4005,7 +3999,7 @@ namespace selrovel
 		/// <returns></returns>
 		public void workerDbImporter( Object folderName )
 		{
-			QueueFile emailQueueFile = new QueueFile();
+			QueueFile queueFile = new QueueFile();
 
 			while ( true )
 			{
@@ -4024,18 +4018,18 @@ namespace selrovel
 					foreach ( String nextFile in fileList )
 					{
 						// Read file say
-						if ( emailQueueFile.read( nextFile ) )
+						if ( queueFile.read( nextFile ) )
 						{
 							// The import result is ignored, and the queue file is deleted below
 							// whether the import worked or not.
-							DataInterface.importCsvFileToDatabase( emailQueueFile.fileNameToQueue );
+							DataInterface.importCsvFileToDatabase( queueFile.fileNameToQueue );
 
 							// Send to LSM
 							if ( Properties.Settings.Default.LsmEnableUse == true )
 							{
 								// LsmEnableUse is read from settings on this thread, so turning
 								// LSM on or off takes effect from the next queue file.
-								TransferFileToLsm( emailQueueFile.fileNameToQueue );
+								TransferFileToLsm( queueFile.fileNameToQueue );
 							}
 						}
 
