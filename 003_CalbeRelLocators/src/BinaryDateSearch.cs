@@ -56,7 +56,7 @@ namespace CalbeRel.Locators
             if (searchType == SearchType.LastOfBlock)
                 mid = (int)Math.Ceiling(((double)low + (double)high) / 2.0);
             else
-                mid = (int)((low + high) / 2);
+                mid = (low + high) / 2;
             return mid;
         }
 
@@ -82,7 +82,7 @@ namespace CalbeRel.Locators
         {
             // Entries must be sorted by time ascending; the range only narrows, so the loop ends
             // once low meets high.
-            if ((low) < high)
+            if (low < high)
             {
                 if (currentValue < value)
                     //there must be a better value so look higher

@@ -171,7 +171,7 @@ namespace CalbeRel.Locators
                 if (l.depth != null)
                     sRet += l.depth.Value.ToString(CultureInfo.InvariantCulture) + ",";
                 else
-                    sRet += l.depth + "---" + ",";
+                    sRet += "---" + ",";
                 if (l.latitude != null)
                     sRet += LocatorFunctions.degreesToNmea(l.latitude).ToString("+0000.0000;-0000.0000", CultureInfo.InvariantCulture.NumberFormat) + ",";
                 else
@@ -355,8 +355,6 @@ namespace CalbeRel.Locators
         /// <returns>True if coud extract all header lines OK</returns>
         private bool ExtractLogFileData(string[] csvLines)
         {
-            DateTime dt = DateTime.Now;
-
             CultureInfo culture = new CultureInfo("en-GB");
             // Both comma and semicolon split fields, so files written with either separator read
             // back. A value that itself contains either character will shift the later columns.
@@ -730,10 +728,6 @@ namespace CalbeRel.Locators
             {
                 StreamWriter sw = new StreamWriter(filename);
 
-                // KML orders coordinates as longitude first, then latitude.
-                string mapCentreLatLong = string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0:0.0000000000},{1:0.0000000000}", centreLongitude, centreLatitude);
-
-
                 sw.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
                 sw.WriteLine("<kml xmlns=\"http://www.opengis.net/kml/2.2\">");
                 sw.WriteLine("<Document>");
@@ -816,7 +810,6 @@ namespace CalbeRel.Locators
         {
             double centreLatitude = 0.0;
             double centreLongitude = 0.0;
-            int counter = 0;
 
             if (!this.getCentreLatLong(ref centreLatitude, ref centreLongitude))
                 return ExportResult.NoGpsData;
@@ -829,9 +822,6 @@ namespace CalbeRel.Locators
             try
             {
                 StreamWriter sw = new StreamWriter(filename);
-
-                string mapCentreLatLong = string.Format(CultureInfo.InvariantCulture.NumberFormat, "{0:0.0000000000},{1:0.0000000000}", centreLongitude, centreLatitude);
-
 
                 sw.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
                 sw.WriteLine("<gpx");
@@ -862,7 +852,6 @@ namespace CalbeRel.Locators
                                           0,
                                           gpxTimeString);
                         sw.WriteLine(gpxDescription);
-                        counter++;
                     }
                 }
                 sw.WriteLine("</trkseg>");

@@ -759,10 +759,7 @@ namespace CalbeRel.Locators
                     Buffer.BlockCopy(receiveBuffer, newMessageSize, receiveBuffer, 0, newReceiveBufferPointer);
                     receiveInputPointer = newReceiveBufferPointer;
 
-                    Encoding ascii = Encoding.ASCII;
-                    string returnString = ascii.GetString(message);
-
-                    return (returnString);
+                    return Encoding.ASCII.GetString(message);
                 }
 
             }
@@ -808,12 +805,12 @@ namespace CalbeRel.Locators
 
             string locDate = "";
             string locTime = "";
-            string locSsi = "";
             string locBatt = "";
-            string locStrMode = "";
+            string locMode = "";
+            string locStrEst = "";
             string locStrCalDue = "";
             string locUom = "";
-            string locStrDepth = "0";
+            string locStrSsi = "0";
             string locDepth = "";
             string locModelId = "";
 
@@ -836,10 +833,10 @@ namespace CalbeRel.Locators
                 locTime = str.Substring(21, 5);
 
                 locStrCalDue = str.Substring(38, 2);
-                locStrMode = str.Substring(42, 1);
-                locSsi = str.Substring(45, 1);
-                locBatt = str.Substring(48, 1);
-                locStrDepth = str.Substring(51, 2);
+                locStrEst = str.Substring(42, 1);
+                locBatt = str.Substring(45, 1);
+                locMode = str.Substring(48, 1);
+                locStrSsi = str.Substring(51, 2);
                 locUom = str.Substring(55, 1);
                 locDepth = str.Substring(58, 3);
 
@@ -854,10 +851,10 @@ namespace CalbeRel.Locators
                 locTime = str.Substring(57, 5);
 
                 locStrCalDue = str.Substring(31, 2);
-                locStrMode = str.Substring(38, 1);
-                locSsi = str.Substring(35, 1);
-                locBatt = str.Substring(11, 1);
-                locStrDepth = str.Substring(14, 2);
+                locStrEst = str.Substring(38, 1);
+                locBatt = str.Substring(35, 1);
+                locMode = str.Substring(11, 1);
+                locStrSsi = str.Substring(14, 2);
                 locUom = str.Substring(8, 1);
                 locDepth = str.Substring(2, 4);
 
@@ -890,15 +887,15 @@ namespace CalbeRel.Locators
             int.TryParse(locStrCalDue, out decVal);
             identity.calDueMonths = decVal;
 
-            bool.TryParse(locStrMode, out boolVal);
+            bool.TryParse(locStrEst, out boolVal);
             identity.estOk = boolVal;
 
-            int.TryParse(locSsi, out decVal);
+            int.TryParse(locBatt, out decVal);
             identity.batteryLevel = decVal;
 
-            identity.mode = locBatt;
+            identity.mode = locMode;
 
-            int.TryParse(locStrDepth, out decVal);
+            int.TryParse(locStrSsi, out decVal);
             identity.ssi = decVal;
 
             identity.uom = locUom;
@@ -994,7 +991,7 @@ namespace CalbeRel.Locators
             }
 
             int indexLsb, indexMsb;
-            int fileStartLsb, fileStartMid, fileStartMsb;
+            int fileLengthLsb, fileLengthMid, fileLengthMsb;
 
             int.TryParse(str.Substring(4, 3), out indexLsb);
             int.TryParse(str.Substring(7, 3), out indexMsb);
@@ -1005,11 +1002,11 @@ namespace CalbeRel.Locators
             int.TryParse(str.Substring(14, 3), out indexMsb);
             int newFileStartAddress = (indexMsb * 256) + indexLsb;
 
-            int.TryParse(str.Substring(18, 3), out fileStartLsb);
-            int.TryParse(str.Substring(21, 3), out fileStartMid);
-            int.TryParse(str.Substring(24, 3), out fileStartMsb);
+            int.TryParse(str.Substring(18, 3), out fileLengthLsb);
+            int.TryParse(str.Substring(21, 3), out fileLengthMid);
+            int.TryParse(str.Substring(24, 3), out fileLengthMsb);
             // For example, "000", "001", "002" gives a length of 2*65536 + 1*256 + 0 = 131328.
-            int newFileLength = (fileStartMsb * 65536) + (fileStartMid * 256) + fileStartLsb;
+            int newFileLength = (fileLengthMsb * 65536) + (fileLengthMid * 256) + fileLengthLsb;
 
             string newFileDate = str.Substring(28, 6);
 
@@ -1019,7 +1016,7 @@ namespace CalbeRel.Locators
             {
                 // A failed parse leaves new DateTime(), which is 01/01/0001, rather than throwing.
                 // The same applies to rtcDateTime below.
-                logFile.transferDateTime = DateTime.Parse(connectPcDate + " " + connectPcTime, ukCulture.DateTimeFormat); ;
+                logFile.transferDateTime = DateTime.Parse(connectPcDate + " " + connectPcTime, ukCulture.DateTimeFormat);
             }
             catch
             {
@@ -1028,7 +1025,7 @@ namespace CalbeRel.Locators
 
             try
             {
-                logFile.rtcDateTime = DateTime.Parse(connectRtcDate + " " + connectRtcTime, ukCulture.DateTimeFormat); ;
+                logFile.rtcDateTime = DateTime.Parse(connectRtcDate + " " + connectRtcTime, ukCulture.DateTimeFormat);
             }
             catch
             {
@@ -1140,18 +1137,18 @@ namespace CalbeRel.Locators
             {
                 return false;
             }
-            int temp = -1;
+            int modelDigit = -1;
             string modelname = "";
 
             try
             {
-                temp = int.Parse(str.Substring(15, 1));
+                modelDigit = int.Parse(str.Substring(15, 1));
             }
             catch
             {
             }
 
-            switch (temp)
+            switch (modelDigit)
             {
 
                 case 0:
@@ -1291,17 +1288,18 @@ namespace CalbeRel.Locators
         {
             string locTime = "";
             string locDate = "";
+            string locCalDue = "";
+            string locEst = "";
             string locBatt = "";
             string locMode = "";
-            string locEst = "";
-            string locSsi = "";
+            string locSignal = "";
             string locHaz = "";
             string locUom = "";
             string locLos = "";
             string locDepth = "";
-            string locLat = "";
 
             int newBatt;
+            int newSignal;
             int newCalDueMonths;
 
 
@@ -1319,15 +1317,15 @@ namespace CalbeRel.Locators
             {
                 locDate = str.Substring(1, 8);
                 locTime = str.Substring(10, 8);
-                locBatt = str.Substring(19, 2);
-                locMode = str.Substring(22, 1);
-                locEst = str.Substring(24, 1);
-                locSsi = str.Substring(26, 1);
-                locHaz = str.Substring(28, 2);
-                locUom = str.Substring(31, 1);
-                locLos = str.Substring(32, 1);
-                locDepth = str.Substring(33, 1);
-                locLat = str.Substring(35, 3);
+                locCalDue = str.Substring(19, 2);
+                locEst = str.Substring(22, 1);
+                locBatt = str.Substring(24, 1);
+                locMode = str.Substring(26, 1);
+                locSignal = str.Substring(28, 2);
+                locHaz = str.Substring(31, 1);
+                locUom = str.Substring(32, 1);
+                locLos = str.Substring(33, 1);
+                locDepth = str.Substring(35, 3);
             }
             catch
             {
@@ -1348,11 +1346,11 @@ namespace CalbeRel.Locators
                     fl.logDateTime = new DateTime();
                 }
 
-                int.TryParse(locBatt, out newCalDueMonths);
+                int.TryParse(locCalDue, out newCalDueMonths);
                 fl.calDueMonths = newCalDueMonths;
 
-                fl.estPerformed = locMode;
-                switch (locMode)
+                fl.estPerformed = locEst;
+                switch (locEst)
                 {
                     case "0":
                         fl.estPerformed = "No";
@@ -1372,15 +1370,15 @@ namespace CalbeRel.Locators
 
                 }
 
-                int.TryParse(locEst, out newBatt);
+                int.TryParse(locBatt, out newBatt);
                 fl.batteryLevel = newBatt;
 
-                fl.mode = locSsi;
+                fl.mode = locMode;
 
-                int.TryParse(locHaz, out newBatt);
-                fl.signal = newBatt;
+                int.TryParse(locSignal, out newSignal);
+                fl.signal = newSignal;
 
-                if (locUom.ToLower() == "1")
+                if (locHaz.ToLower() == "1")
                 {
                     fl.hazard = true;
                 }
@@ -1389,17 +1387,17 @@ namespace CalbeRel.Locators
                     fl.hazard = false;
                 }
 
-                fl.unit = locLos;
-                fl.lineOrSonde = locDepth;
+                fl.unit = locUom;
+                fl.lineOrSonde = locLos;
 
-                if (String.IsNullOrEmpty(locLat))
+                if (String.IsNullOrEmpty(locDepth))
                 {
                     fl.depth = null;
                 }
                 else
                 {
                     double newDepth;
-                    if (double.TryParse(locLat, NumberStyles.Any, CultureInfo.InvariantCulture, out newDepth))
+                    if (double.TryParse(locDepth, NumberStyles.Any, CultureInfo.InvariantCulture, out newDepth))
                     {
                         fl.depth = newDepth;
                     }
@@ -2016,12 +2014,12 @@ namespace CalbeRel.Locators
                         // keeps this state waiting, with no timeout check here.
                         if (processDateSearchFileDetailString(str))
                         {
-                            // -1 means the search needs another probe. Any other value is the
-                            // found file number, stored in the bound that belongs to the current
-                            // stage.
+                            // STILL_LOOKING means the search needs another probe. Any other value
+                            // is the found file number, stored in the bound that belongs to the
+                            // current stage.
                             int searchResult = dateSearcher.SearchCurrent(currentSearchDate, currentSearchFileDate);
 
-                            if (searchResult == -1)
+                            if (searchResult == BinaryDateSearch.STILL_LOOKING)
                             {
                                 setNextState(LocatorCommState.DateSearch);
                             }

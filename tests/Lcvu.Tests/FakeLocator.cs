@@ -54,7 +54,7 @@ namespace selrovel.Tests
         }
 
         /// <summary>
-        /// The continuous string in the layout with "DP" first: depth, unit, battery, mode and
+        /// The continuous string in the layout with "DP" first: depth, unit, mode, signal and
         /// the other fields at the offsets IseriesLocator reads them from.
         /// </summary>
         public string IdentityString()
