@@ -687,10 +687,10 @@ namespace CalbeRel.CableTracks
                     // Each TryParse leaves its value at 0 when the field is not an integer. A
                     // missing field throws, and the result becomes Exception.
                     Int32.TryParse(id.ToString(), out processId);
-                    var sta = jsonProcess["Status"];
-                    Int32.TryParse(sta.ToString(), out status);
-                    var pro = jsonProcess["Progress"];
-                    Int32.TryParse(pro.ToString(), out progress);
+                    var jsonStatus = jsonProcess["Status"];
+                    Int32.TryParse(jsonStatus.ToString(), out status);
+                    var jsonProgress = jsonProcess["Progress"];
+                    Int32.TryParse(jsonProgress.ToString(), out progress);
 
                     msg.Process = new ProcessStatus();
                     msg.Process.ID = processId;

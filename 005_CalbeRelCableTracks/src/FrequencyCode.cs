@@ -23,39 +23,39 @@ namespace CalbeRel.CableTracks
         /// </summary>
         public static FrequencyCode getFrequencyCode(int frequency)
         {
-            var responseCode = FrequencyCode.NoneConfigured;
+            var frequencyCode = FrequencyCode.NoneConfigured;
 
             switch (frequency)
             {
                 case 0:
-                    responseCode = FrequencyCode.NoneConfigured;
+                    frequencyCode = FrequencyCode.NoneConfigured;
                     break;
                 case 1:
-                    responseCode = FrequencyCode.Quarterly;
+                    frequencyCode = FrequencyCode.Quarterly;
                     break;
                 case 2:
-                    responseCode = FrequencyCode.QuarterlyWithReminder;
+                    frequencyCode = FrequencyCode.QuarterlyWithReminder;
                     break;
                 case 3:
-                    responseCode = FrequencyCode.Monthly;
+                    frequencyCode = FrequencyCode.Monthly;
                     break;
                 case 4:
-                    responseCode = FrequencyCode.MonthlyWithReminder;
+                    frequencyCode = FrequencyCode.MonthlyWithReminder;
                     break;
                 case 5:
-                    responseCode = FrequencyCode.Weekly;
+                    frequencyCode = FrequencyCode.Weekly;
                     break;
                 case 6:
-                    responseCode = FrequencyCode.WeeklyWithReminder;
+                    frequencyCode = FrequencyCode.WeeklyWithReminder;
                     break;
                 // An unknown value is treated as no schedule, so a new frequency added by the
                 // service reads as NoneConfigured here.
                 default:
-                    responseCode = FrequencyCode.NoneConfigured;
+                    frequencyCode = FrequencyCode.NoneConfigured;
                     break;
             }
 
-            return responseCode;
+            return frequencyCode;
         }
     }
 }
