@@ -24,32 +24,32 @@ namespace CalbeRel.LocatorCommunications
         {
             add
             {
-                System.EventHandler eventHandler = this.NotifyDiscoveryCompleteEventHandler;
-                System.EventHandler eventHandler2;
+                System.EventHandler current = this.NotifyDiscoveryCompleteEventHandler;
+                System.EventHandler expected;
                 do
                 {
-                    eventHandler2 = eventHandler;
-                    System.EventHandler value2 = (System.EventHandler)System.Delegate.Combine(eventHandler2, value);
+                    expected = current;
+                    System.EventHandler combined = (System.EventHandler)System.Delegate.Combine(expected, value);
                     // Delegates are immutable, so Combine builds a new list. The swap is retried
                     // until no other thread has replaced the handler between the read and the
                     // exchange, so concurrent subscriptions are not lost.
-                    eventHandler = System.Threading.Interlocked.CompareExchange<System.EventHandler>(ref this.NotifyDiscoveryCompleteEventHandler, value2, eventHandler2);
+                    current = System.Threading.Interlocked.CompareExchange<System.EventHandler>(ref this.NotifyDiscoveryCompleteEventHandler, combined, expected);
                 }
-                while (eventHandler != eventHandler2);
+                while (current != expected);
             }
             remove
             {
-                System.EventHandler eventHandler = this.NotifyDiscoveryCompleteEventHandler;
-                System.EventHandler eventHandler2;
+                System.EventHandler current = this.NotifyDiscoveryCompleteEventHandler;
+                System.EventHandler expected;
                 do
                 {
-                    eventHandler2 = eventHandler;
-                    System.EventHandler value2 = (System.EventHandler)System.Delegate.Remove(eventHandler2, value);
+                    expected = current;
+                    System.EventHandler remaining = (System.EventHandler)System.Delegate.Remove(expected, value);
                     // This is the same retry loop as in add, so a concurrent add or remove is
                     // never overwritten.
-                    eventHandler = System.Threading.Interlocked.CompareExchange<System.EventHandler>(ref this.NotifyDiscoveryCompleteEventHandler, value2, eventHandler2);
+                    current = System.Threading.Interlocked.CompareExchange<System.EventHandler>(ref this.NotifyDiscoveryCompleteEventHandler, remaining, expected);
                 }
-                while (eventHandler != eventHandler2);
+                while (current != expected);
             }
         }
 
@@ -59,29 +59,29 @@ namespace CalbeRel.LocatorCommunications
         {
             add
             {
-                NotifyDataReceivedEventHandler eventHandler = this.NotifyDataReceivedHandler;
-                NotifyDataReceivedEventHandler eventHandler2;
+                NotifyDataReceivedEventHandler current = this.NotifyDataReceivedHandler;
+                NotifyDataReceivedEventHandler expected;
                 do
                 {
-                    eventHandler2 = eventHandler;
-                    NotifyDataReceivedEventHandler value2 = (NotifyDataReceivedEventHandler)System.Delegate.Combine(eventHandler2, value);
+                    expected = current;
+                    NotifyDataReceivedEventHandler combined = (NotifyDataReceivedEventHandler)System.Delegate.Combine(expected, value);
                     // This uses the same lock-free retry as NotifyDiscoveryComplete, so concurrent
                     // subscriptions are kept.
-                    eventHandler = System.Threading.Interlocked.CompareExchange<NotifyDataReceivedEventHandler>(ref this.NotifyDataReceivedHandler, value2, eventHandler2);
+                    current = System.Threading.Interlocked.CompareExchange<NotifyDataReceivedEventHandler>(ref this.NotifyDataReceivedHandler, combined, expected);
                 }
-                while (eventHandler != eventHandler2);
+                while (current != expected);
             }
             remove
             {
-                NotifyDataReceivedEventHandler eventHandler = this.NotifyDataReceivedHandler;
-                NotifyDataReceivedEventHandler eventHandler2;
+                NotifyDataReceivedEventHandler current = this.NotifyDataReceivedHandler;
+                NotifyDataReceivedEventHandler expected;
                 do
                 {
-                    eventHandler2 = eventHandler;
-                    NotifyDataReceivedEventHandler value2 = (NotifyDataReceivedEventHandler)System.Delegate.Remove(eventHandler2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange<NotifyDataReceivedEventHandler>(ref this.NotifyDataReceivedHandler, value2, eventHandler2);
+                    expected = current;
+                    NotifyDataReceivedEventHandler remaining = (NotifyDataReceivedEventHandler)System.Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<NotifyDataReceivedEventHandler>(ref this.NotifyDataReceivedHandler, remaining, expected);
                 }
-                while (eventHandler != eventHandler2);
+                while (current != expected);
             }
         }
 
@@ -91,29 +91,29 @@ namespace CalbeRel.LocatorCommunications
         {
             add
             {
-                NotifyDisconnectEventHandler eventHandler = this.NotifyDisconnectHandler;
-                NotifyDisconnectEventHandler eventHandler2;
+                NotifyDisconnectEventHandler current = this.NotifyDisconnectHandler;
+                NotifyDisconnectEventHandler expected;
                 do
                 {
-                    eventHandler2 = eventHandler;
-                    NotifyDisconnectEventHandler value2 = (NotifyDisconnectEventHandler)System.Delegate.Combine(eventHandler2, value);
+                    expected = current;
+                    NotifyDisconnectEventHandler combined = (NotifyDisconnectEventHandler)System.Delegate.Combine(expected, value);
                     // This uses the same lock-free retry as NotifyDiscoveryComplete, so concurrent
                     // subscriptions are kept.
-                    eventHandler = System.Threading.Interlocked.CompareExchange<NotifyDisconnectEventHandler>(ref this.NotifyDisconnectHandler, value2, eventHandler2);
+                    current = System.Threading.Interlocked.CompareExchange<NotifyDisconnectEventHandler>(ref this.NotifyDisconnectHandler, combined, expected);
                 }
-                while (eventHandler != eventHandler2);
+                while (current != expected);
             }
             remove
             {
-                NotifyDisconnectEventHandler eventHandler = this.NotifyDisconnectHandler;
-                NotifyDisconnectEventHandler eventHandler2;
+                NotifyDisconnectEventHandler current = this.NotifyDisconnectHandler;
+                NotifyDisconnectEventHandler expected;
                 do
                 {
-                    eventHandler2 = eventHandler;
-                    NotifyDisconnectEventHandler value2 = (NotifyDisconnectEventHandler)System.Delegate.Remove(eventHandler2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange<NotifyDisconnectEventHandler>(ref this.NotifyDisconnectHandler, value2, eventHandler2);
+                    expected = current;
+                    NotifyDisconnectEventHandler remaining = (NotifyDisconnectEventHandler)System.Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<NotifyDisconnectEventHandler>(ref this.NotifyDisconnectHandler, remaining, expected);
                 }
-                while (eventHandler != eventHandler2);
+                while (current != expected);
             }
         }
         /// <summary>
@@ -495,7 +495,7 @@ namespace CalbeRel.LocatorCommunications
             // overwritten.
             if ((receiveInputPointer + e.Data.Length) >= RECEIVE_BUFFER_SIZE)
             {
-                // We have filled the dataReceiveBuffersIndex buffer. Go back to the beginning.
+                // We have filled receiveBuffer. Go back to the beginning.
                 receiveInputPointer = 0;
             }
 
