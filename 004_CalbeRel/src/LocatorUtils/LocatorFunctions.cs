@@ -29,8 +29,8 @@ namespace CalbeRel.LocatorUtils
             }
 
             nmea = Math.Floor((double)degrees);
-            minDec = (double)degrees - (double)nmea;
-            nmea = (double)nmea * 100 + minDec * 60;
+            minDec = (double)degrees - nmea;
+            nmea = nmea * 100 + minDec * 60;
 
             if (neg)
             {
@@ -65,7 +65,7 @@ namespace CalbeRel.LocatorUtils
             // fraction hold minutes.
             degrees = Math.Floor((double)nmea / 100);
             min = (double)nmea - degrees * 100;
-            degrees = (double)degrees + (double)min / 60;
+            degrees = degrees + min / 60;
 
             if (neg == -1)
             {
